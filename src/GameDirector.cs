@@ -22,6 +22,8 @@ public class Note
     [SerializeField] public Vector3[] motionProperty;  //運動関数
     [SerializeField] public double[] longNoteTimes;
     [SerializeField] public GameObject instance;
+    [SerializeField] public bool judge;              //判定済みか
+    [SerializeField] public string fast_or_late = "";  //fast か late か
 }
 
 public class GameDirector : MonoBehaviour

@@ -32,20 +32,20 @@ public static class SaveDataManager
         public string last_check_date { get; set; }
 
         //スコアデータ
-        public Dictionary<string, ScoreData> score_data { get; set; }
+        public Dictionary<string, ScoreData> score_data { get; set; } = new Dictionary<string, ScoreData>();
         //読んだストーリー一覧
-        public List<string> storyRead { get; set; }
+        public List<string> storyRead { get; set; } = new List<string>();
         //解放されたストーリー一覧
-        public List<string> storyUnlocked { get; set; }
-        public Settings settings { get; set; }
-        public List<PlayerChart> playerCharts { get; set; }
+        public List<string> storyUnlocked { get; set; } = new List<string> { "11" };
+        public Settings settings { get; set; } = new Settings();
+        public List<PlayerChart> playerCharts { get; set; } = new List<PlayerChart>();
     }
 
     public class ScoreData
     {
         public bool isLocked { get; set; }
-        public Dictionary<string, int> score { get; set; }
-        public Dictionary<string, string> result { get; set; }
+        public Dictionary<string, int> score { get; set; } = new Dictionary<string, int> { { "EASY", -1 }, { "NORMAL", -1 }, { "HARD", -1 } };
+        public Dictionary<string, string> result { get; set; } = new Dictionary<string, string> { { "EASY", "" }, { "NORMAL", "" }, { "HARD", "" } };
     }
 
     //UIとか音楽とか
@@ -100,6 +100,7 @@ public static class SaveDataManager
         {
             string saveDir = Application.dataPath + "/Data/SaveData/";
             string savePath = saveDir + "players.json";
+            Directory.CreateDirectory(saveDir);
 
             //セーブデータをjson文字列に変換
             string jsonstr = JsonSerializer.Serialize(playerData);
@@ -184,6 +185,7 @@ public static class SaveDataManager
             string saveDir = Application.dataPath + "/Data/SaveData/Players/";
             //jsonファイルのパス、名前を指定
             string savePath = saveDir + player_name + "_data.json";
+            Directory.CreateDirectory(saveDir);
 
             //セーブデータをjson文字列に変換
             string jsonstr = JsonSerializer.Serialize(saveData);

@@ -1,0 +1,116 @@
+// The scene builders: what each Unity scene file would hold (objects, components, serialized values,
+// references, prefabs), and no more. They set no GameData and call no script method.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+public static class Scenes
+{
+    public static void Build(string name)
+    {
+        switch (name)
+        {
+            case "SongSelectionScene": SongSelection(); break;
+            case "GameScene3D": Game(); break;
+            case "ResultScene": Result(); break;
+            case "HomeScene": break;
+            default: Debug.Log($"Scene '{name}' couldn't be loaded because it has not been added to the build settings."); break;
+        }
+    }
+
+    static GameObject Obj(string name, Transform parent = null, bool active = true)
+    {
+        GameObject go = new GameObject(name);
+        go.transform.SetParent(parent);
+        go.SetActive(active);
+        return go;
+    }
+
+    static T Add<T>(string name, Transform parent = null) where T : Component => Obj(name, parent).AddComponent<T>();
+
+    static GameObject Prefab(string name, params Type[] components)
+    {
+        GameObject go = Engine.Prefab(new GameObject(name));
+        foreach (Type t in components) go.AddComponent(t);
+        return go;
+    }
+
+    /// <summary>Gives each empty public or [SerializeField] field of a UI type an object named after the field.</summary>
+    static T Fill<T>(T component) where T : Component
+    {
+        for (Type t = component.GetType(); t != typeof(MonoBehaviour); t = t.BaseType)
+        {
+            foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+            {
+                bool ui = typeof(Graphic).IsAssignableFrom(f.FieldType) || typeof(Selectable).IsAssignableFrom(f.FieldType) || f.FieldType == typeof(CanvasGroup);
+                if (ui && (f.IsPublic || f.IsDefined(typeof(SerializeField))) && f.GetValue(component) == null)
+                    f.SetValue(component, Obj(f.Name).AddComponent(f.FieldType));
+            }
+        }
+        return component;
+    }
+
+    static void SongSelection()
+    {
+        SongSelectionManager manager = Add<SongSelectionManager>("SongSelectionManager");
+        SS_UImanager ui = Fill(Add<SS_UImanager>("SS_UImanager"));
+        manager.bgm = manager.gameObject.AddComponent<AudioSource>();
+        manager.uiManager = ui;
+        manager.scrollSensitivity = 0.3f;
+        ui.manager = manager;
+        ui.jacket_light_obj = Add<SpriteRenderer>("jacket_light").gameObject;
+        ui.easy_btn = DifficultyButton("easy_btn");
+        ui.normal_btn = DifficultyButton("normal_btn");
+        ui.hard_btn = DifficultyButton("hard_btn");
+        ui.SettingPanel = Obj("SettingPanel", null, false);
+        ui.scrollSensitivity_sl.transform.SetParent(ui.SettingPanel.transform);
+        for (int i = 0; i < 13; i++)
+        {
+            Transform plate = Add<MeshRenderer>($"song_plate ({i})").transform;
+            foreach (string text in new[] { "song_title", "author", "level" }) Add<TextMeshProUGUI>(text, plate);
+            Add<Button>("Button", plate);
+            foreach (string sprite in new[] { "level_back", "result_easy", "result_normal", "result_hard" }) Add<SpriteRenderer>(sprite, plate);
+        }
+    }
+
+    static GameObject DifficultyButton(string name)
+    {
+        GameObject button = Add<Image>(name).gameObject;
+        button.AddComponent<Button>();
+        Obj("circle_backlight", button.transform);
+        return button;
+    }
+
+    static void Game()
+    {
+        GameDirector director = Add<GameDirector>("GameDirector");
+        director.pausePanel = Obj("pausePanel", null, false);
+        director.floorNote1 = Prefab("floorNote1", typeof(NoteController), typeof(MeshRenderer));
+        director.floorNote2 = Prefab("floorNote2", typeof(NoteController), typeof(MeshRenderer));
+        director.skyNote1 = Prefab("skyNote1", typeof(NoteController), typeof(MeshRenderer));
+        director.skyNote2 = Prefab("skyNote2", typeof(NoteController), typeof(MeshRenderer));
+        director.upNote = Prefab("upNote", typeof(NoteController), typeof(MeshRenderer));
+        director.downNote = Prefab("downNote", typeof(NoteController), typeof(MeshRenderer));
+        director.longNote = Prefab("longNote", typeof(NoteController), typeof(LongNoteController), typeof(MeshFilter), typeof(MeshRenderer));
+        director.longNote.GetComponent<LongNoteController>().originalMatl = new Material();
+        Add<AudioSource>("Audio");
+        UImanager ui = Add<UImanager>("UImanager");
+        for (int i = 0; i < 8; i++) ui.judgeText[i] = Add<TextMeshProUGUI>($"judge ({i})");
+        NoteJudgement judgement = Add<NoteJudgement>("NoteJudgement");
+        judgement.gameDirector = director;
+        judgement.uiManager = ui;
+        Add<SeHandler>("SeHandler");
+        Add<SoundManager>("SoundManager");
+    }
+
+    static void Result()
+    {
+        ResultManager manager = Fill(Add<ResultManager>("ResultManager"));
+        RS_UImanager ui = Fill(Add<RS_UImanager>("RS_UImanager"));
+        ui.resultManager = manager;
+    }
+}

@@ -18,6 +18,9 @@ public static class Scenes
             case "GameScene3D": Game(); break;
             case "ResultScene": Result(); break;
             case "HomeScene": break;
+            case "PlayerChartSelectScene": PlayerChartSelect(); break;
+            case "ChartMakerScene": ChartMakerScene(false); break;
+            case "ChartMakerScene_restricted": ChartMakerScene(true); break;
             default: Debug.Log($"Scene '{name}' couldn't be loaded because it has not been added to the build settings."); break;
         }
     }
@@ -112,5 +115,55 @@ public static class Scenes
         ResultManager manager = Fill(Add<ResultManager>("ResultManager"));
         RS_UImanager ui = Fill(Add<RS_UImanager>("RS_UImanager"));
         ui.resultManager = manager;
+    }
+
+    static void PlayerChartSelect()
+    {
+        PlayerChartSelectManager manager = Add<PlayerChartSelectManager>("PlayerChartSelectManager");
+        PlayerChart_SS_UIManager ui = Add<PlayerChart_SS_UIManager>("PlayerChart_SS_UIManager");
+        manager.bgm = manager.gameObject.AddComponent<AudioSource>();
+        manager.uiManager = ui;
+        ui.pcsm = manager;
+        ui.detail = Obj("detail", null, false);
+        ui.detail_title = Add<TextMeshProUGUI>("detail_title", ui.detail.transform);
+        ui.detail_composer = Add<TextMeshProUGUI>("detail_composer", ui.detail.transform);
+        ui.detail_author = Add<TextMeshProUGUI>("detail_author", ui.detail.transform);
+        ui.detail_plays = Add<TextMeshProUGUI>("detail_plays", ui.detail.transform);
+        ui.detail_result = Add<TextMeshProUGUI>("detail_result", ui.detail.transform);
+        for (int i = 0; i < 13; i++)
+        {
+            Transform plate = Add<MeshRenderer>($"song_plate ({i})").transform;
+            foreach (string text in new[] { "song_title", "composer", "plays", "result" }) Add<TextMeshProUGUI>(text, plate);
+            Add<Button>("Button", plate);
+        }
+    }
+
+    static void ChartMakerScene(bool restricted)
+    {
+        ChartMaker maker = Add<ChartMaker>("ChartMaker");
+        maker.restricted_mode = restricted;
+        typeof(ChartMaker).GetField("eventSystem", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(maker, Add<UnityEngine.EventSystems.EventSystem>("EventSystem"));
+        maker.line = Prefab("line", typeof(LineRenderer));
+        maker.note1 = Marker("note1");
+        maker.note2 = Marker("note2");
+        maker.note3 = Marker("note3");
+        foreach (string panel in new[] { "panelLong", "frontPanel", "mainUI", "infoPanel", "initialPanel", "advancedPanel", "dialogPanel", "bCancel" })
+            typeof(ChartMaker).GetField(panel).SetValue(maker, Obj(panel));
+        maker.chartArea = Obj("chartArea", maker.mainUI.transform);
+        maker.chartArea.AddComponent<ChartMakerButtonManager>().chartMaker = maker;
+        maker.bgm = Add<AudioSource>("bgm");
+        maker.se = Add<AudioSource>("se");
+        Fill(maker);
+        ChartUploader uploader = Fill(Add<ChartUploader>("ChartUploader"));
+        uploader.chartMaker = maker;
+        uploader.uploadPanel = Obj("uploadPanel", null, false);
+        uploader.agree.transform.SetParent(uploader.uploadPanel.transform);
+    }
+
+    static GameObject Marker(string name)
+    {
+        GameObject marker = Prefab(name, typeof(NoteMarkerController), typeof(SpriteRenderer));
+        Obj("effect", marker.transform).AddComponent<SpriteRenderer>();
+        return marker;
     }
 }

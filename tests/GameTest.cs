@@ -43,7 +43,7 @@ public abstract class GameTest : IDisposable
     {
         Directory.CreateDirectory(to);
         foreach (string f in Directory.GetFiles(from)) File.Copy(f, Path.Combine(to, Path.GetFileName(f)));
-        foreach (string d in Directory.GetDirectories(from)) Copy(d, Path.Combine(to, Path.GetFileName(d)));
+        foreach (string d in Directory.GetDirectories(from).Where(d => !d.EndsWith("SaveData") && !d.EndsWith("Download"))) Copy(d, Path.Combine(to, Path.GetFileName(d)));
     }
 
     protected string Asset(string path) => Path.Combine(project, "Assets", path);
@@ -62,8 +62,25 @@ public abstract class GameTest : IDisposable
         Assert.True(done(), "timed out");
     }
 
+    Microsoft.AspNetCore.Builder.WebApplication server;
+
+    /// <summary>Starts the server stand-in on a loopback port and points the game at it.</summary>
+    protected string StartServer()
+    {
+        System.Net.Sockets.TcpListener probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        string url = "http://127.0.0.1:" + ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        server = GameServer.Create(new[] { "--urls", url, "--Logging:LogLevel:Default=Warning" });
+        server.StartAsync().Wait();
+        Environment.SetEnvironmentVariable("GAME_SERVER", url);
+        return url;
+    }
+
     public void Dispose()
     {
+        server?.StopAsync().Wait();
+        Environment.SetEnvironmentVariable("GAME_SERVER", null);
         Debug.sink = Console.WriteLine;
         Input.Reset();
         Directory.SetCurrentDirectory(Path.GetTempPath());

@@ -100,7 +100,9 @@ public static class Host
             if (e is TargetInvocationException t) e = t.InnerException;
             UnityEngine.Debug.Log(e.GetType().Name + ": " + e.Message);
         }
+        int scenes = Engine.scenesLoaded;
         Frame();
+        if (Engine.scenesLoaded != scenes) Frame();   // 新しいシーンの Start まで進める
     }
 
     // "Component.Method arg": UI のボタンの OnClick がすること

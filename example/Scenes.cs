@@ -21,6 +21,8 @@ public static class Scenes
             case "PlayerChartSelectScene": PlayerChartSelect(); break;
             case "ChartMakerScene": ChartMakerScene(false); break;
             case "ChartMakerScene_restricted": ChartMakerScene(true); break;
+            case "ChartMaker_Home": ChartMakerHome(); break;
+            case "BPM_Counter": Add<BpmCounter>("BpmCounter"); Add<Text>("tBPM"); break;
             default: Debug.Log($"Scene '{name}' couldn't be loaded because it has not been added to the build settings."); break;
         }
     }
@@ -153,6 +155,7 @@ public static class Scenes
         maker.chartArea.AddComponent<ChartMakerButtonManager>().chartMaker = maker;
         maker.bgm = Add<AudioSource>("bgm");
         maker.se = Add<AudioSource>("se");
+        maker.se.clip = AudioClip.Create("Woodblock", 4410, 1, 44100, false);
         Fill(maker);
         ChartUploader uploader = Fill(Add<ChartUploader>("ChartUploader"));
         uploader.chartMaker = maker;
@@ -165,5 +168,12 @@ public static class Scenes
         GameObject marker = Prefab(name, typeof(NoteMarkerController), typeof(SpriteRenderer));
         Obj("effect", marker.transform).AddComponent<SpriteRenderer>();
         return marker;
+    }
+
+    static void ChartMakerHome()
+    {
+        ChartMaker_HomeManager manager = Fill(Add<ChartMaker_HomeManager>("ChartMaker_HomeManager"));
+        manager.testPlayPanel = Obj("testPlayPanel", null, false);
+        manager.ifChartPath.transform.SetParent(manager.testPlayPanel.transform);
     }
 }

@@ -49,7 +49,11 @@ public abstract class GameTest : IDisposable
     protected string Asset(string path) => Path.Combine(project, "Assets", path);
     protected static void Run(params string[] commands) { foreach (string c in commands) Host.Run(c); }
     protected static T Find<T>() => Engine.FindAll<T>().First();
-    protected static string Text(string name) => Host.Find(name).GetComponent<TMPro.TMP_Text>()?.text ?? Host.Find(name).GetComponent<UnityEngine.UI.Text>().text;
+    protected static string Text(string name)
+    {
+        GameObject go = Host.Find(name);
+        return go.GetComponent<TMPro.TMP_Text>()?.text ?? go.GetComponent<TMPro.TMP_InputField>()?.text ?? go.GetComponent<UnityEngine.UI.Text>().text;
+    }
     protected bool Logged(string part) => log.Any(l => l.Contains(part));
 
     /// <summary>Song selection's index of the song with this title (the folder's order is the file system's).</summary>

@@ -166,6 +166,7 @@ namespace UnityEngine
         /// <summary>Builds the named scene's objects (set by the host).</summary>
         public static Action<string> sceneBuilder;
         public static string activeScene { get; private set; } = "";
+        public static int scenesLoaded { get; private set; }
 
         /// <summary>Marks an object built outside the scene as a prefab: never updated, never found.</summary>
         public static GameObject Prefab(GameObject go) { go.prefabRoot = true; return go; }
@@ -179,6 +180,7 @@ namespace UnityEngine
             destroyQueue.Clear();
             pendingScene = null;
             activeScene = name;
+            scenesLoaded++;
             sceneBuilder?.Invoke(name);
         }
 

@@ -47,7 +47,7 @@ namespace UnityEngine
         {
             down.Clear(); down.UnionWith(nextDown);
             up.Clear(); up.UnionWith(nextUp);
-            held.UnionWith(down); held.ExceptWith(up);
+            held.ExceptWith(up); held.UnionWith(down);
             nextDown.Clear(); nextUp.Clear();
             scroll = nextScroll; nextScroll = 0;
         }

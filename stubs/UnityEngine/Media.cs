@@ -15,6 +15,9 @@ namespace UnityEngine
         public int frequency { get; internal set; }
         public int channels { get; internal set; }
 
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
+            new AudioClip { name = name, length = (float)lengthSamples / frequency, frequency = frequency, channels = channels };
+
         internal static AudioClip FromMp3(byte[] bytes, string name)
         {
             using (NLayer.MpegFile mp3 = new NLayer.MpegFile(new MemoryStream(bytes)))

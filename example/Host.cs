@@ -17,8 +17,8 @@ public static class Host
 {
     /// <summary>Frames keep to 60 a second of real time (a test may run unpaced).</summary>
     public static bool paced = true;
-    static readonly Stopwatch clock = new Stopwatch();
-    static long frames;
+    static readonly Stopwatch clock = Stopwatch.StartNew();
+    static double nextFrameAt;
 
     public static int Main(string[] args)
     {
@@ -60,9 +60,9 @@ public static class Host
     {
         if (paced)
         {
-            if (!clock.IsRunning) clock.Start();
-            long wait = (long)(++frames * 1000 / 60.0) - clock.ElapsedMilliseconds;
-            if (wait > 0) Thread.Sleep((int)wait);
+            double now = clock.Elapsed.TotalMilliseconds;
+            nextFrameAt = Math.Max(nextFrameAt, now - 100) + 1000 / 60.0;
+            if (nextFrameAt > now) Thread.Sleep((int)(nextFrameAt - now));
         }
         Engine.Frame();
     }

@@ -22,6 +22,9 @@ public static class Scenes
             case "ChartMakerScene": ChartMakerScene(false); break;
             case "ChartMakerScene_restricted": ChartMakerScene(true); break;
             case "ChartMaker_Home": ChartMakerHome(); break;
+            case "StoryScene": Story(); break;
+            case "JudgementPrototype": JudgementPrototype(); break;
+            case "SaveDataCheck": Add<Test_pelrelio1>("Test_pelrelio1"); break;
             case "BPM_Counter": Add<BpmCounter>("BpmCounter"); Add<Text>("tBPM"); break;
             default: Debug.Log($"Scene '{name}' couldn't be loaded because it has not been added to the build settings."); break;
         }
@@ -175,5 +178,20 @@ public static class Scenes
         ChartMaker_HomeManager manager = Fill(Add<ChartMaker_HomeManager>("ChartMaker_HomeManager"));
         manager.testPlayPanel = Obj("testPlayPanel", null, false);
         manager.ifChartPath.transform.SetParent(manager.testPlayPanel.transform);
+    }
+
+    static void Story()
+    {
+        SongSelection();
+        GameObject story = Obj("StoryController");
+        story.AddComponent<UnityEngine.Video.VideoPlayer>();
+        StoryController controller = Fill(story.AddComponent<StoryController>());
+        controller.songSelectionManager = Engine.FindAll<SongSelectionManager>().First();
+    }
+
+    static void JudgementPrototype()
+    {
+        Add<JudgementSystem_Prototype>("JudgementSystem_Prototype").pelrelioPrefab = Prefab("pelrelio", typeof(PelrelioController), typeof(SpriteRenderer));
+        Add<Text>("JudgeText");
     }
 }

@@ -87,6 +87,7 @@ public class StoryController : MonoBehaviour
             backGround.sprite = ReadTexture(pngPath);
             storyPartNum += 1;
             StoryProceed();
+            return;
         }
         else if (storyData[storyPartNum].Contains("<mov>"))
         {

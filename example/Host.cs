@@ -143,7 +143,7 @@ public static class Host
     static void Point(string[] args)
     {
         Input.mousePosition = new Vector3(float.Parse(args[0], CultureInfo.InvariantCulture), float.Parse(args[1], CultureInfo.InvariantCulture), 0);
-        PointerEventData data = new PointerEventData(null) { button = args[2] == "right" ? PointerEventData.InputButton.Right : PointerEventData.InputButton.Left, position = Input.mousePosition };
+        PointerEventData data = new PointerEventData(null) { button = args[2] == "right" ? PointerEventData.InputButton.Right : PointerEventData.InputButton.Left };
         Engine.FindAll<IPointerClickHandler>().First().OnPointerClick(data);
     }
 

@@ -137,7 +137,6 @@ public class ChartEditorTests : GameTest
         OpenChart();
         Run("key LeftShift RightArrow", "call ChartMaker.TestPlay");
         Assert.Equal("GameScene3D", Engine.activeScene);
-        Host.Frame();
         Assert.Equal(new[] { 1 }, Find<GameDirector>().notesList.Select(n => n.gate));
         Until(() => Engine.activeScene == "ChartMakerScene");
         Host.Frame();

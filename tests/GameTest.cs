@@ -56,9 +56,6 @@ public abstract class GameTest : IDisposable
     }
     protected bool Logged(string part) => log.Any(l => l.Contains(part));
 
-    /// <summary>Song selection's index of the song with this title (the folder's order is the file system's).</summary>
-    protected static int SongIndex(string title) => Find<SongSelectionManager>().charts.FindIndex(c => c.songTitle == title);
-
     /// <summary>Runs frames until the condition holds, at most the given seconds of the virtual clock.</summary>
     protected static void Until(Func<bool> done, double seconds = 30)
     {

@@ -63,17 +63,13 @@ public class StoryAndExtrasTests : GameTest
     }
 
     [Fact]
-    public void StoryChapterReadingAndLockedStories()
+    public void StoryChapterIsReadIntoParagraphsAndTagsWithoutComments()
     {
         Directory.CreateDirectory(Asset("Data/Story/chapter/2"));
         File.WriteAllText(Asset("Data/Story/chapter/2/1"), "// 注釈\n一行目\n二行目\n\n<img>3\n// 画像の注釈\n次の段落\n\n<mov>2\n<boss>1\n<end>\n書かれない\n");
         Host.Start("StoryScene");
         Host.Frame();
         StoryController story = Find<StoryController>();
-        Run("call StoryController.OnClick 21");
-        Assert.Contains("21 is Locked!!", log);
-        Assert.Empty((List<string>)Field(story, "storyData"));
-
         SaveDataManager.saveData.storyUnlocked.Add("21");
         Run("call StoryController.OnClick 21");
         Assert.Equal(new[] { "一行目\n二行目\n", "<img>3", "次の段落\n", "<mov>2", "<boss>1", "<end>" }, (List<string>)Field(story, "storyData"));

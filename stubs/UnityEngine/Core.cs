@@ -24,8 +24,8 @@ namespace UnityEngine
         public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
         public override string ToString() => name;
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Engine.Instantiate(original, null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Engine.Instantiate(original, position);
+        public static T Instantiate<T>(T original) where T : Object => (T)(Object)Engine.Instantiate((GameObject)(Object)original, null);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)(Object)Engine.Instantiate((GameObject)(Object)original, position);
         public static void Destroy(Object obj) { if (!(obj is null)) Engine.destroyQueue.Add(obj); }
     }
 
@@ -66,7 +66,6 @@ namespace UnityEngine
             return c;
         }
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
 
         public static GameObject Find(string name) =>
             Engine.objects.FirstOrDefault(o => o.name == name && !o.destroyed && !o.isPrefab && o.activeInHierarchy);
@@ -81,14 +80,12 @@ namespace UnityEngine
         public T GetComponent<T>() => go.GetComponent<T>();
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform parentTransform;
         internal readonly List<Transform> children = new List<Transform>();
         public Vector3 position { get; set; }
-        public Vector3 localPosition { get => position; set => position = value; }
         public Vector3 localScale { get; set; } = Vector3.one;
-        public Quaternion rotation { get; set; } = Quaternion.identity;
 
         public Transform parent { get => parentTransform; set => SetParent(value); }
         public void SetParent(Transform p)
@@ -97,9 +94,6 @@ namespace UnityEngine
             parentTransform = p;
             p?.children.Add(this);
         }
-        public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
-        public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         public void Translate(Vector3 v) => position += v;
         public void Translate(float x, float y, float z) => position += new Vector3(x, y, z);
@@ -117,10 +111,7 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component
-    {
-        public bool enabled { get; set; } = true;
-    }
+    public class Behaviour : Component { }
 
     public class YieldInstruction { }
 
@@ -151,7 +142,6 @@ namespace UnityEngine
             return StartCoroutine((IEnumerator)m.Invoke(this, null));
         }
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
-        public void StopAllCoroutines() { foreach (Coroutine c in Engine.coroutines.Where(c => c.owner == this)) c.done = true; }
     }
 
     /// <summary>The frame loop and the scene's objects: what the Unity player does around the scripts.</summary>
@@ -213,7 +203,7 @@ namespace UnityEngine
             if (pendingScene != null) LoadScene(pendingScene);
         }
 
-        static bool Live(MonoBehaviour mb) => !mb.destroyed && mb.enabled && mb.gameObject.activeInHierarchy;
+        static bool Live(MonoBehaviour mb) => !mb.destroyed && mb.gameObject.activeInHierarchy;
 
         internal static void Awake(MonoBehaviour mb)
         {
@@ -299,13 +289,11 @@ namespace UnityEngine
                 comp.go?.components.Remove(comp);
             }
             else o.destroyed = true;
-            foreach (Coroutine c in coroutines) if (c.owner.destroyed) c.done = true;
         }
 
         // Unity の Instantiate: 階層を丸ごと複製し、公開・[SerializeField] のフィールドを写す
-        internal static Object Instantiate(Object original, Vector3? position)
+        internal static GameObject Instantiate(GameObject source, Vector3? position)
         {
-            GameObject source = original is Component oc ? oc.gameObject : (GameObject)original;
             Dictionary<Object, Object> map = new Dictionary<Object, Object>();
             GameObject copy = CopyTree(source, null, map);
             copy.name = source.name + "(Clone)";
@@ -315,7 +303,7 @@ namespace UnityEngine
                 if (pair.Key is Component from) CopyFields(from, (Component)pair.Value, map);
             }
             AwakeTree(copy);
-            return original is Component ? map[original] : copy;
+            return copy;
         }
 
         static GameObject CopyTree(GameObject source, Transform parent, Dictionary<Object, Object> map)
@@ -365,7 +353,7 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float deltaTime { get; set; } = 1f / 60f;
+        public static float deltaTime { get; } = 1f / 60f;
         public static float time => (float)Engine.clock;
     }
 
@@ -399,8 +387,6 @@ namespace UnityEngine
             lastFrame = Engine.frameCount;
             sink(text);
         }
-        public static void LogError(object message) => Log(message);
-        public static void LogWarning(object message) => Log(message);
 
         /// <summary>Prints the count of the last line's repeats, if any.</summary>
         public static void Flush()
@@ -425,15 +411,9 @@ namespace UnityEngine.Serialization
 
 namespace UnityEngine.SceneManagement
 {
-    public struct Scene
-    {
-        public string name { get; internal set; }
-    }
-
     public static class SceneManager
     {
         /// <summary>At the end of the frame every object is destroyed and the host builds the named scene.</summary>
         public static void LoadScene(string sceneName) => Engine.pendingScene = sceneName;
-        public static Scene GetActiveScene() => new Scene { name = Engine.activeScene };
     }
 }

@@ -26,7 +26,6 @@ namespace UnityEngine
         public static bool GetKeyUp(KeyCode key) => up.Contains(key);
         public static bool GetKeyDown(string name) => GetKeyDown(Key(name));
         public static bool GetKey(string name) => GetKey(Key(name));
-        public static bool GetKeyUp(string name) => GetKeyUp(Key(name));
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static float GetAxis(string axisName) => axisName == "Mouse ScrollWheel" ? scroll : 0f;
         public static Vector2 mouseScrollDelta => new Vector2(0, scroll);

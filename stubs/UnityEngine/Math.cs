@@ -51,7 +51,6 @@ namespace UnityEngine
         public static Color gray => new Color(0.5f, 0.5f, 0.5f);
         public static Color green => new Color(0, 1, 0);
         public static Color magenta => new Color(1, 0, 1);
-        public static Color operator +(Color p, Color q) => new Color(p.r + q.r, p.g + q.g, p.b + q.b, p.a + q.a);
         public static Color operator -(Color p, Color q) => new Color(p.r - q.r, p.g - q.g, p.b - q.b, p.a - q.a);
         public static bool operator ==(Color p, Color q) => ((Color32)p).Equals((Color32)q);
         public static bool operator !=(Color p, Color q) => !(p == q);

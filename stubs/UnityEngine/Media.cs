@@ -12,18 +12,16 @@ namespace UnityEngine
     public sealed class AudioClip : Object
     {
         public float length { get; internal set; }
-        public int frequency { get; internal set; }
-        public int channels { get; internal set; }
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new AudioClip { name = name, length = (float)lengthSamples / frequency, frequency = frequency, channels = channels };
+            new AudioClip { name = name, length = (float)lengthSamples / frequency };
 
         internal static AudioClip FromMp3(byte[] bytes, string name)
         {
             using (NLayer.MpegFile mp3 = new NLayer.MpegFile(new MemoryStream(bytes)))
             {
                 if (mp3.SampleRate <= 0) throw new InvalidDataException("not an MP3 stream");
-                return new AudioClip { name = name, length = (float)mp3.Duration.TotalSeconds, frequency = mp3.SampleRate, channels = mp3.Channels };
+                return new AudioClip { name = name, length = (float)mp3.Duration.TotalSeconds };
             }
         }
     }
@@ -68,7 +66,6 @@ namespace UnityEngine
         public Material() { }
         public Material(Material source) { color = source.color; floats = new Dictionary<string, float>(source.floats); }
         public void SetFloat(string name, float value) => floats[name] = value;
-        public float GetFloat(string name) => floats.TryGetValue(name, out float v) ? v : 0f;
     }
 
     public class Renderer : Component
@@ -92,9 +89,7 @@ namespace UnityEngine
         public Color endColor { get; set; } = Color.white;
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
-        public int positionCount => positions.Length;
         public void SetPosition(int index, Vector3 position) => positions[index] = position;
-        public Vector3 GetPosition(int index) => positions[index];
     }
 
     public class Mesh
@@ -133,14 +128,12 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture };
     }
 
     public class Camera : Behaviour
     {
         public static Camera main { get; } = new Camera();
-        public bool orthographic => true;
         // 1920x1080 の画面を x -9.6..9.6, y -5.4..5.4 に写す
         public Vector3 ScreenToWorldPoint(Vector3 p) => new Vector3(p.x / 100f - 9.6f, p.y / 100f - 5.4f, p.z);
     }

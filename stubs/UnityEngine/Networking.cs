@@ -33,12 +33,11 @@ namespace UnityEngine
 
 namespace UnityEngine.Networking
 {
-    public class DownloadHandler : IDisposable
+    public class DownloadHandler
     {
         public byte[] data { get; protected set; } = new byte[0];
         public string text => System.Text.Encoding.UTF8.GetString(data);
         internal virtual void Receive(byte[] body, UnityWebRequest request) => data = body;
-        public void Dispose() { }
     }
 
     public sealed class DownloadHandlerBuffer : DownloadHandler { }
@@ -83,7 +82,6 @@ namespace UnityEngine.Networking
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
         public bool isDone { get; private set; }
-        public long responseCode { get; private set; }
         WWWForm form;
 
         public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
@@ -124,8 +122,7 @@ namespace UnityEngine.Networking
             HttpResponseMessage response;
             try { response = http.Send(message); }
             catch (Exception) { Fail(Result.ConnectionError, "Cannot connect to destination host"); return; }
-            responseCode = (long)response.StatusCode;
-            if (!response.IsSuccessStatusCode) { Fail(Result.ProtocolError, $"HTTP/1.1 {responseCode} {response.ReasonPhrase}"); return; }
+            if (!response.IsSuccessStatusCode) { Fail(Result.ProtocolError, $"HTTP/1.1 {(int)response.StatusCode} {response.ReasonPhrase}"); return; }
             downloadHandler.Receive(response.Content.ReadAsByteArrayAsync().Result, this);
         }
 

@@ -38,6 +38,7 @@ public static class Host
             commands.CompleteAdding();
         }) { IsBackground = true }.Start();
 
+        GameData.onlineMode = Environment.GetEnvironmentVariable("GAME_SERVER") != null;
         Start(args.Length > 0 ? args[0] : "SongSelectionScene");
         while (!commands.IsCompleted)
         {

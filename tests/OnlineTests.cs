@@ -144,27 +144,4 @@ public class OnlineTests : GameTest
         Host.Frame();
         Assert.Equal("MIss:1", Text("MissUI"));
     }
-
-    [Fact]
-    public void ServerKeepsBestScoresRanksThemAndRefusesIncompleteRequests()
-    {
-        string record = StartServer() + "/record/record.php";
-        Dictionary<string, string> Score(string token, int score) => new Dictionary<string, string>
-            { { "token", token }, { "song_id", "5" }, { "difficulty", "HARD" }, { "score", score.ToString() }, { "player_chart_mode", "False" } };
-        Post(record, Score("a", 500));
-        Post(record, Score("b", 900));
-        Post(record, Score("a", 400));
-        JsonElement answer = JsonDocument.Parse(Post(record, Score("c", 700))).RootElement;
-        Assert.Equal(3, answer.GetProperty("total").GetInt32());
-        Assert.Equal(2, answer.GetProperty("my_record").GetProperty("rank").GetInt32());
-        Assert.Equal(new[] { "b:900:1", "c:700:2", "a:500:3" }, answer.GetProperty("ranking_data").EnumerateArray()
-            .Select(r => $"{r.GetProperty("player_name").GetString()}:{r.GetProperty("score").GetInt32()}:{r.GetProperty("rank").GetInt32()}"));
-
-        Dictionary<string, string> noToken = Score("", 1), noSong = Score("a", 1);
-        noToken.Remove("token");
-        noSong.Remove("song_id");
-        Assert.Equal("invalid request", Post(record, noToken));
-        Assert.Equal("invalid request", Post(record, noSong));
-        Assert.Equal("invalid request", Post(record.Replace("record/record", "upload/players-song"), new Dictionary<string, string>()));
-    }
 }

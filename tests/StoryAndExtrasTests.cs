@@ -10,13 +10,13 @@ using Xunit;
 // Issue 5: the story, the judgement prototype, key sounds, SoundManager and the save-data check.
 public class StoryAndExtrasTests : GameTest
 {
-    static object Field(object o, string name) => o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
+    static object Field(object o, string name) => o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic).GetValue(o);
 
     /// <summary>Waits until the paragraph is typed out and its typing has ended.</summary>
     static void Typed(StoryController story, string paragraph)
     {
         Until(() => story.text.text == paragraph, 5);
-        Host.Wait(0.2);
+        Until(() => !(bool)Field(story, "isTextReading"), 5);
     }
 
     [Fact]
@@ -94,8 +94,7 @@ public class StoryAndExtrasTests : GameTest
         Assert.Equal(target + 500, (double)Field(prototype, "shootTarget"));
 
         judge.text = "";
-        Host.Wait(0.8);
-        Assert.Equal("Bad", judge.text);
+        Until(() => judge.text == "Bad", 2);
         Assert.Equal(2, (int)Field(prototype, "noteCounter"));
     }
 

@@ -215,14 +215,14 @@ public class GameDirector : MonoBehaviour
         while (!sr.EndOfStream)
         {
             string line = sr.ReadLine();
-            while (line.Contains("//"))
+            while (line != null && line.Contains("//"))
             {
                 line = sr.ReadLine();
             }
 
 
             //難易度が選択されたか、ファイルが終わるまで飛ばし続ける
-            if (line.Contains(string.Format("DIFFICULTY:{0},{1}", difficulty, level)))
+            if (line == null || line.Contains(string.Format("DIFFICULTY:{0},{1}", difficulty, level)))
             {
                 break;
             }
@@ -308,8 +308,8 @@ public class GameDirector : MonoBehaviour
                 string[] EachData = line.Split(',');
                 for (int i = 0; i < EachData.Length; i++)
                 {
-                    //0を代入しているときはスルー
-                    if (EachData[i] != "0")
+                    //0か空を代入しているときはスルー
+                    if (EachData[i] != "0" && EachData[i] != "")
                     {
                         //&で延長されてないなら1つかロングなのでそのまま格納
                         //延長されてるなら分割していろんな時刻に同時に格納
@@ -526,8 +526,9 @@ public class GameDirector : MonoBehaviour
         }
 
         nextNotes = GetNextNotes();
+        finished = nextNotes.Length == 0;
 
-        if (nextNotes[0].launchTime + initialNoteTime - AudioSettings.dspTime < 0)
+        if (!finished && nextNotes[0].launchTime + initialNoteTime - AudioSettings.dspTime < 0)
         {
             double delta = -nextNotes[0].launchTime - initialNoteTime + AudioSettings.dspTime + 1.0f;
             initialNoteTime += delta;
@@ -719,6 +720,7 @@ public class GameDirector : MonoBehaviour
         if (notePrefab == null)
         {
             notePrefab = new GameObject();
+            notePrefab.AddComponent<NoteController>();
         }
 
 

@@ -12,7 +12,7 @@ public class PelrelioController : MonoBehaviour
     // Update is called once per frame
     void Update()
     {
-        transform.Translate(0f, -0.2667f, 0f);
+        transform.Translate(0f, -0.2667f * 60 * Time.deltaTime, 0f);
         if(transform.position.y < -12)
         {
             Destroy(gameObject);

@@ -39,7 +39,7 @@ public class LongNoteController : MonoBehaviour {
     public Material originalMatl;//MeshRendererに貼るMaterial
     bool matlChanged = false;//Materialをボロボロにしたかどうか
     void Update () {
-        if(AudioSettings.dspTime >= judgeTiming && AudioSettings.dspTime <= judgeTiming+60 * (beat-1) / bpm && matlChanged == false && Input.GetKey(gateKey[gate])){
+        if(AudioSettings.dspTime >= judgeTiming && AudioSettings.dspTime <= judgeTiming+60 * (beat-1) / bpm && matlChanged == false && Input.GetKey(gateKey[gate % 4])){
             mr = gameObject.GetComponent<MeshRenderer>();
             mr.material.SetFloat("_Border", 0.24f);
             matlChanged = true;

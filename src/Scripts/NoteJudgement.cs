@@ -48,7 +48,7 @@ public class NoteJudgement : MonoBehaviour
                         uiManager.Judgement(i, "miss");
                         gameDirector.UpdateScore("miss", "");
                         _gateNoteNum[i] += 1;
-                    }else if(Input.GetKeyDown(_dict[(i%4)])) {
+                    }else if(i / 4 == isLaneUp && Input.GetKeyDown(_dict[(i%4)])) {
                         Judge(i % 4);
                     };
                 }
@@ -121,7 +121,7 @@ public class NoteJudgement : MonoBehaviour
             double longBeatTime = gameDirector.initialNoteTime + gameDirector.notes[x, _gateNoteNum[x]].longNoteTimes[longBeatNum];
             if (AudioSettings.dspTime > longBeatTime)
             {
-                if (Input.GetKey(_dict[x]))
+                if (Input.GetKey(_dict[x % 4]))
                 {
                     gameDirector.UpdateScore("perfect", "");
                     uiManager.Judgement(x, "perfect");
@@ -167,7 +167,8 @@ public class NoteJudgement : MonoBehaviour
                     goodJudged = true;
                     break;
                 }
-            }while(isLaneUp == 0);
+                yield return null;
+            }while(isLaneUp == 0 && !Input.GetKeyDown(KeyCode.Space));
             if(!goodJudged) {
                 gameDirector.UpdateScore(judge, gameDirector.notes[x, _gateNoteNum[x]].fast_or_late);
                 uiManager.Judgement(x, judge);
@@ -209,7 +210,8 @@ public class NoteJudgement : MonoBehaviour
                     goodJudged = true;
                     break;
                 }
-            }while(isLaneUp == 1);
+                yield return null;
+            }while(isLaneUp == 1 && !Input.GetKeyUp(KeyCode.Space));
             if(!goodJudged) {
                 gameDirector.UpdateScore(judge, gameDirector.notes[x, _gateNoteNum[x]].fast_or_late);
                 uiManager.Judgement(x, judge);

@@ -30,7 +30,7 @@ public class StoryAndExtrasTests : GameTest
         Sprite map = story.backGround.sprite;
         Assert.Equal(16, map.texture.width);
 
-        Run("call StoryController.OnClick 11");
+        Run("call StoryController.OnClick 11", "key DownArrow");   // 文字送りの途中で全文を出す
         Typed(story, "目を覚ますと、知らない街にいた。\n遠くでリズムが鳴っている。\n");
         Run("key DownArrow");
         Typed(story, "音のするほうへ歩いていく。\n");
@@ -60,17 +60,29 @@ public class StoryAndExtrasTests : GameTest
         Assert.Equal("GameScene3D", Engine.activeScene);
         Assert.Equal("HARD", GameData.difficulty);
         Assert.Equal(songs[0], GameData.chart.songTitle);
+
+        File.Delete(Asset("Data/Story/chapter/1/2"));
+        int before = log.Count;
+        Host.Start("StoryScene");                                   // ボス戦の後でストーリーに戻る
+        Host.Wait(0.3);
+        story = Find<StoryController>();
+        SaveDataManager.saveData.storyUnlocked.Add("12");
+        Run("call StoryController.OnClick 12", "key DownArrow");    // ファイルの無い話はすぐ終わる
+        Assert.DoesNotContain(log.Skip(before), l => l.Contains("Exception"));
+        Run("call StoryController.OnClick 11");
+        Typed(story, "目を覚ますと、知らない街にいた。\n遠くでリズムが鳴っている。\n");
     }
 
     [Fact]
     public void StoryChapterIsReadIntoParagraphsAndTagsWithoutComments()
     {
         Directory.CreateDirectory(Asset("Data/Story/chapter/2"));
-        File.WriteAllText(Asset("Data/Story/chapter/2/1"), "// 注釈\n一行目\n二行目\n\n<img>3\n// 画像の注釈\n次の段落\n\n<mov>2\n<boss>1\n<end>\n書かれない\n");
+        File.WriteAllText(Asset("Data/Story/chapter/2/1"), "// 注釈\n一行目\n二行目\n\n<img>3\n// 画像の注釈\n次の段落\n<mov>2\n<boss>1\n<end>\n書かれない\n");
         Host.Start("StoryScene");
         Host.Frame();
         StoryController story = Find<StoryController>();
         SaveDataManager.saveData.storyUnlocked.Add("21");
+        Directory.SetCurrentDirectory(Path.GetTempPath());          // ビルドしたプレイヤーはプロジェクトの外で動く
         Run("call StoryController.OnClick 21");
         Assert.Equal(new[] { "一行目\n二行目\n", "<img>3", "次の段落\n", "<mov>2", "<boss>1", "<end>" }, (List<string>)Field(story, "storyData"));
     }

@@ -13,7 +13,7 @@ public class StoryController : MonoBehaviour
 {
     public SongSelectionManager songSelectionManager;
     private int storyChapterLength = 5;
-    private static int storyPartNum = 0;
+    private int storyPartNum = 0;
     private static int storyChapterNum = 1;
     static string storytxt = "";
     public int imgID = 0;
@@ -37,7 +37,7 @@ public class StoryController : MonoBehaviour
     public Image backGround;
     private Sprite background_sprite;
 
-    private static bool isStoryReading = false;
+    private bool isStoryReading = false;
     private static bool isMovieWatching = false;
     private static bool isTextReading = false;
     public static  string imgLink = "";
@@ -98,6 +98,7 @@ public class StoryController : MonoBehaviour
             videoPlayer.source = VideoSource.Url;
             videoPlayer.url = Application.dataPath + string.Format($"/Data/Story/chapter/{storyChapterNum}/movie/{movID}" + ".mp4");
             videoPlayer.Play();
+            videoPlayer.loopPointReached -= FinishPlayingVideo;
             videoPlayer.loopPointReached += FinishPlayingVideo;
         }
         else if (storyData[storyPartNum].Contains("<branch>"))
@@ -127,6 +128,7 @@ public class StoryController : MonoBehaviour
                 Debug.Log(storyData[storyPartNum]);
             }else{
                 isTextReading = false;
+                return;
             }
         }
         storyPartNum += 1;
@@ -196,7 +198,7 @@ public class StoryController : MonoBehaviour
     {
         try
         {
-            using (StreamReader sr = new StreamReader(String.Format($"Assets/Data/Story/chapter/{storyChapter}/{storySection}"), Encoding.GetEncoding("UTF-8")))
+            using (StreamReader sr = new StreamReader(String.Format($"{Application.dataPath}/Data/Story/chapter/{storyChapter}/{storySection}"), Encoding.GetEncoding("UTF-8")))
             {
                 while (sr.EndOfStream == false)
                 {
@@ -207,7 +209,7 @@ public class StoryController : MonoBehaviour
 
                         if (readline.Contains("<") && storytxt != "")
                         {
-                            storyData.Add(readline);
+                            storyData.Add(storytxt);
                             storytxt = "";
                         }
                         if (readline.Contains("<end>"))
@@ -248,7 +250,8 @@ public class StoryController : MonoBehaviour
         }
         catch (Exception e)
         {
-            Console.WriteLine(e.Message);
+            Debug.Log(e.Message);
+            storyData.Add("<end>");
         }
     }
 

@@ -62,9 +62,13 @@ public class ChartMaker_HomeManager : MonoBehaviour
             {
                 //1行取得
                 string line = sr.ReadLine();
-                while (line.Contains("//"))
+                while (line != null && line.Contains("//"))
                 {
                     line = sr.ReadLine();
+                }
+                if (line == null)
+                {
+                    break;
                 }
                 
                 //#STARTの行だったら#ENDまでスキップ
@@ -152,6 +156,7 @@ public class ChartMaker_HomeManager : MonoBehaviour
                         break;
                 }
             }
+            sr.Close();
 
             GameData.debugMode = true;
             GameData.editMode = false;

@@ -82,6 +82,7 @@ public class ChartUploader : MonoBehaviour
             if (www.result == UnityWebRequest.Result.ConnectionError || www.result == UnityWebRequest.Result.ProtocolError)
             {
                 Debug.Log(www.error);
+                chartMaker.ShowDialog(www.error);
             }
             else
             {

@@ -108,6 +108,9 @@ public class ChartEditorTests : GameTest
         File.WriteAllText(path, string.Format(Opened, Mp3).Replace("3{2}:2,0,0,0", "1:4,1:3"));
         Run("call ChartMaker.CloseDialog", "set ifChartPath " + path, "call ChartMaker.ReLoadChartFile");
         Assert.Equal("1:4,1:3", Text("tMeasureCode"));
+
+        Run("call ChartMaker.DisplayInfoPanel true", "set ifBPM_InfoPanel 100", "call ChartMaker.DisplayInfoPanel false", "set dDifficulty 1", "call ChartMaker.CloseDialog");
+        Assert.Equal("100", Text("_tBPM"));   // 曲の BPM はどの難易度にも
     }
 
     [Fact]
@@ -172,6 +175,10 @@ public class ChartEditorTests : GameTest
         Assert.False(Maker.infoPanel.activeSelf);
         SaveDataManager.Load("");
         Assert.Equal(Path.Combine(music, "b.chart"), SaveDataManager.saveData.playerCharts[1].chartPath);
+        Run(Point(0, 4, 0), "call ChartMaker.TestPlay");                    // 2つ目の譜面をテストプレイして戻る
+        Until(() => Engine.activeScene == "ChartMakerScene_restricted");
+        Run("key M");
+        Assert.Equal(Path.Combine(music, "b.chart") + "に上書き保存しました", Text("tInfo"));
 
         Run("call ChartMaker.ReloadScene", "call ChartMaker.CloseInitialPanel openChartFile_restricted");
         Assert.Equal("開く譜面", Text("ifTitle"));
@@ -184,6 +191,8 @@ public class ChartEditorTests : GameTest
         Host.Start("ChartMakerScene");
         Run("call ChartMaker.Help");
         Assert.Contains("Application.OpenURL: https://help.example/chart-editor#help", log);
+        Run("call ChartMaker.CloseInitialPanel newChart", "set ifBPM_InfoPanel 120", "set ifVol 80", "set ifOffset 0", "set ifBeat_InfoPanel 4", "call ChartMaker.DisplayInfoPanel false", "key M");
+        Assert.True(File.Exists(Path.Combine(project, "NewChart.chart")));   // 音楽も譜面のパスも無ければ作業フォルダに
         NewChart();
         Run("call ChartMaker.OpenChartFile");
         Assert.True(File.Exists(Path.Combine(music, "5.chart")));
@@ -219,7 +228,7 @@ public class ChartEditorTests : GameTest
         Assert.Equal("ChartMakerScene", Engine.activeScene);
 
         string path = Path.Combine(music, "home.chart");
-        File.WriteAllText(path, string.Format(Opened, Mp3).Replace("EASY,2", "NORMAL,4"));
+        File.WriteAllText(path, string.Format(Opened, Mp3).Replace("EASY,2", "NORMAL,4") + "// おわり\n");
         Host.Start("ChartMaker_Home");
         Run("call ChartMaker_HomeManager.OnClick TestPlay", "set ifChartPath " + path, "call ChartMaker_HomeManager.TestPlay NORMAL");
         Assert.Equal("GameScene3D", Engine.activeScene);

@@ -349,7 +349,7 @@ public class ChartMaker : MonoBehaviour
 			}
 
 			//delay
-			if (ifDelay.text != "")
+			if (float.TryParse(ifDelay.text, out _))
 			{
 				if(float.Parse(ifDelay.text)!= measures[difficulty][selectedMeasure].delay)
 				{
@@ -699,6 +699,8 @@ public class ChartMaker : MonoBehaviour
     private void UpdateLPB() {
         //Measureオブジェクト更新
         Clear_Markers(measures[difficulty][selectedMeasure]);
+        foreach (List<ChartNote> l in measures[difficulty][selectedMeasure].simulNotes)
+            foreach (ChartNote n in l) if (n.noteMarker != null) Destroy(n.noteMarker);
         measures[difficulty][selectedMeasure].simulNotes.Clear();
         for (int i = 0; i < lpb; i++)
         {
@@ -1063,7 +1065,7 @@ public class ChartMaker : MonoBehaviour
             permanentName = Path.GetFileNameWithoutExtension(chart.wav);
         }
 
-        string permanentFullPath = permanentPath + "/" + permanentName + ".chart";
+        string permanentFullPath = Path.Combine(permanentPath, permanentName + ".chart");
         StreamWriter writer = new StreamWriter(permanentFullPath);
         writer.WriteLine(chartText);
         writer.Close();
@@ -1136,45 +1138,48 @@ public class ChartMaker : MonoBehaviour
                 }
                 tMeasure.text = string.Format("{0}小節目(全{1}小節)", selectedMeasure + 1, measures[difficulty].Count);
 
-                if (chart.bpm != measures[difficulty][0].bpm)
+                for (int d = 0; d < 3; d++)
                 {
-                    float changeBpmVal = measures[difficulty][0].bpm;
-                    for (int i = 0; i < measures[difficulty].Count; i++)
+                if (chart.bpm != measures[d][0].bpm)
+                {
+                    float changeBpmVal = measures[d][0].bpm;
+                    for (int i = 0; i < measures[d].Count; i++)
                     {
 						//最初の小節と違うBPMになったら止める
-                        if (measures[difficulty][i].bpm != changeBpmVal) {
+                        if (measures[d][i].bpm != changeBpmVal) {
                             break;
                         }
-                        measures[difficulty][i].bpm = chart.bpm;
+                        measures[d][i].bpm = chart.bpm;
                     }
                     float time = 0;
-                    measures[difficulty][0].time = time;
+                    measures[d][0].time = time;
 
                     // 初めの小節以外の時間の計算
-                    for (int i = 0; i < Enumerable.Count(measures[difficulty]) - 1; i++)
+                    for (int i = 0; i < Enumerable.Count(measures[d]) - 1; i++)
                     {
-                        measures[difficulty][i + 1].time = measures[difficulty][i].time + 60 / measures[difficulty][i].bpm * measures[difficulty][i].beat + measures[difficulty][i + 1].delay; 
+                        measures[d][i + 1].time = measures[d][i].time + 60 / measures[d][i].bpm * measures[d][i].beat + measures[d][i + 1].delay; 
                     }
                 }
 
-				if (chart.beat != measures[difficulty][0].beat)
+				if (chart.beat != measures[d][0].beat)
 				{
-					int changeBeatVal = measures[difficulty][0].beat;
-					for (int i = 0; i < measures[difficulty].Count; i++)
+					int changeBeatVal = measures[d][0].beat;
+					for (int i = 0; i < measures[d].Count; i++)
 					{
-						if (measures[difficulty][i].beat != changeBeatVal) {
+						if (measures[d][i].beat != changeBeatVal) {
 							break;
 						}
 
-						measures[difficulty][i].beat = chart.beat;
+						measures[d][i].beat = chart.beat;
 					}
 					float time = 0;
-					measures[difficulty][0].time = time;
-					for (int i = 0; i < Enumerable.Count(measures[difficulty]) - 1; i++)
+					measures[d][0].time = time;
+					for (int i = 0; i < Enumerable.Count(measures[d]) - 1; i++)
 					{
-						measures[difficulty][i + 1].time = measures[difficulty][i].time + 60 / measures[difficulty][i].bpm * measures[difficulty][i].beat + measures[difficulty][i + 1].delay;
+						measures[d][i + 1].time = measures[d][i].time + 60 / measures[d][i].bpm * measures[d][i].beat + measures[d][i + 1].delay;
 					}
 				}
+                }
 
 				editMode = true;
                 infoPanel.SetActive(false);
@@ -1339,7 +1344,7 @@ public class ChartMaker : MonoBehaviour
         {
             lines += 1;
         }
-        if (chart.wav != "")
+        if (chart.wav != "" && !restricted_mode)
         {
             lines += 1;
         }
@@ -1550,10 +1555,11 @@ public class ChartMaker : MonoBehaviour
 				while (!sr.EndOfStream)
 				{
 					string text = sr.ReadLine();
-					while (text.Contains("//"))
+					while (text != null && text.Contains("//"))
 					{
 						text = sr.ReadLine();
 					}
+					if (text == null) { break; }
 					string[] strings;
 
 					strings = text.Split(':');
@@ -1748,10 +1754,11 @@ public class ChartMaker : MonoBehaviour
 		while (!sr.EndOfStream)
 		{
 			string text = sr.ReadLine();
-			while (text.Contains("//"))
+			while (text != null && text.Contains("//"))
 			{
 				text = sr.ReadLine();
 			}
+			if (text == null) { break; }
 			string[] strings;
 
 			strings = text.Split(':');
@@ -1928,6 +1935,7 @@ public class ChartMaker : MonoBehaviour
 
 		if(restricted_mode)
 		{
+            selectedChart = SaveDataManager.saveData.playerCharts.FindIndex(c => c.chartPath == path);
             chart.wav = SaveDataManager.saveData.playerCharts[selectedChart].wavPath;
         }
 
@@ -1988,7 +1996,7 @@ public class ChartMaker : MonoBehaviour
     public bool uploadCheck()
     {
         bool result = true;
-        if (measures[1].Count == 0)
+        if (measures[1].Count == 1 && measures[1][0].ToString() == "0")
         {
             result = false;
         }
@@ -2037,7 +2045,7 @@ public class ChartMaker : MonoBehaviour
         {
             yield return www.SendWebRequest();
 
-            if (www.result == UnityWebRequest.Result.ConnectionError)
+            if (www.result != UnityWebRequest.Result.Success)
             {
                 Debug.Log(www.error);
                 ShowDialog(www.error);

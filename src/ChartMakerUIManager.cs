@@ -3,6 +3,7 @@ using UnityEngine.UI;
 using TMPro;
 using UnityEngine.SceneManagement;
 using System.IO;
+using System.Globalization;
 
 public class ChartMaker_HomeManager : MonoBehaviour
 {
@@ -128,12 +129,12 @@ public class ChartMaker_HomeManager : MonoBehaviour
 
                     case "BPM":
                         //BPMを入力
-                        _chart.bpm = float.Parse(_line[1]);
+                        _chart.bpm = float.Parse(_line[1], CultureInfo.InvariantCulture);
                         break;
 
                     case "OFFSET":
                         //オフセットを入力
-                        _chart.offset = float.Parse(_line[1]);
+                        _chart.offset = float.Parse(_line[1], CultureInfo.InvariantCulture);
                         break;
 
                     case "BEAT":
@@ -148,7 +149,7 @@ public class ChartMaker_HomeManager : MonoBehaviour
 
                     case "SONGVOL":
                         //BGM音量を入力
-                        _chart.songVol = float.Parse(_line[1]) / 100f;
+                        _chart.songVol = float.Parse(_line[1], CultureInfo.InvariantCulture) / 100f;
                         break;
 
                     case "UNLOCK":

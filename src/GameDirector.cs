@@ -9,6 +9,7 @@ using System.Linq;
 using UnityEngine.UI;
 using TMPro;
 using UnityEngine.SceneManagement;
+using System.Globalization;
 
 [Serializable]
 public class Note
@@ -268,15 +269,15 @@ public class GameDirector : MonoBehaviour
             {
                 if (line.Contains("#DELAY"))
                 {
-                    delay += float.Parse(line.Replace("#DELAY ", ""));
+                    delay += float.Parse(line.Replace("#DELAY ", ""), CultureInfo.InvariantCulture);
                 }
                 else if (line.Contains("#SCROLLTIME"))
                 {
-                    scrollTime = float.Parse(line.Replace("#SCROLLTIME ", ""));
+                    scrollTime = float.Parse(line.Replace("#SCROLLTIME ", ""), CultureInfo.InvariantCulture);
                 }
                 else if (line.Contains("#SCROLLSPEED"))
                 {
-                    scrollTime = 1f / float.Parse(line.Replace("#SCROLLSPEED ", ""));
+                    scrollTime = 1f / float.Parse(line.Replace("#SCROLLSPEED ", ""), CultureInfo.InvariantCulture);
                 }
                 else if (line.Contains("#BEAT"))
                 {
@@ -284,7 +285,7 @@ public class GameDirector : MonoBehaviour
                 }
                 else if (line.Contains("#BPMCHANGE"))
                 {
-                    bpm = float.Parse(line.Replace("#BPMCHANGE ", ""));
+                    bpm = float.Parse(line.Replace("#BPMCHANGE ", ""), CultureInfo.InvariantCulture);
                 }
             }
             else
@@ -322,7 +323,7 @@ public class GameDirector : MonoBehaviour
                             if (_notes[j][0] == '3' && _notes[j].Contains("{") && _notes[j].Contains("}"))
                             {
                                 string strInBrackets = extract(_notes[j], "{}")[0];
-                                float beatNum = float.Parse(strInBrackets);
+                                float beatNum = float.Parse(strInBrackets, CultureInfo.InvariantCulture);
                                 note.longBeatNum = beatNum;
                                 _notes[j] = _notes[j].Replace("{" + strInBrackets + "}", "");
                                 string[] info = _notes[j].Split(':');
@@ -386,7 +387,7 @@ public class GameDirector : MonoBehaviour
                                             if (vextors[num + k] != "")
                                             {
                                                 string[] _ = vextors[num + k].Split(';');
-                                                _vec = new Vector3(float.Parse(_[0]), float.Parse(_[1]), float.Parse(_[2]));
+                                                _vec = new Vector3(float.Parse(_[0], CultureInfo.InvariantCulture), float.Parse(_[1], CultureInfo.InvariantCulture), float.Parse(_[2], CultureInfo.InvariantCulture));
                                                 break;
                                             }
                                             num++;
@@ -398,7 +399,7 @@ public class GameDirector : MonoBehaviour
                                     else
                                     {
                                         string[] _ = vextors[k].Split(';');
-                                        Vector3 newVector = new Vector3(float.Parse(_[0]), float.Parse(_[1]), float.Parse(_[2]));
+                                        Vector3 newVector = new Vector3(float.Parse(_[0], CultureInfo.InvariantCulture), float.Parse(_[1], CultureInfo.InvariantCulture), float.Parse(_[2], CultureInfo.InvariantCulture));
                                         previousVector = newVector;
                                         _motion.Add(newVector);
                                     }

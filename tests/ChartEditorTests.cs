@@ -253,11 +253,13 @@ public class ChartEditorTests : GameTest
     [Fact]
     public void MeasureCodeAndChartRoundTrip()
     {
+        System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");   // 入力は 1,5、譜面には 1.5
         NewChart();
         Assert.Equal("0", Text("tMeasureCode"));
         Run("key UpArrow", Point(0, 2, 0), Point(0, 2, 1), Point(1, 2, 7));
         Assert.Equal("1:5&1:6,1:4", Text("tMeasureCode"));
-        Run("key LeftShift RightArrow", "key UpArrow", Point(1, 3, 6, "right"), "set ifLong 1.5", "call ChartMaker.ConfirmLong");
+        Run("key LeftShift RightArrow", "key UpArrow", Point(1, 3, 6, "right"), "set ifLong 1,5", "call ChartMaker.ConfirmLong");
         Assert.Equal("0,3{1.5}:3,0", Text("tMeasureCode"));
         Run("key LeftShift RightArrow", Point(0, 3, 3), "key M", "call ChartMaker.ReLoadChartFile");
         string[] codes = { "1:5&1:6,1:4", "0,3{1.5}:3,0", "1:8,0,0" };
@@ -267,6 +269,7 @@ public class ChartEditorTests : GameTest
             Assert.Equal(code, Text("tMeasureCode"));
             Run("key LeftShift RightArrow");
         }
+        System.Globalization.CultureInfo.CurrentCulture = culture;
     }
 
     [Fact]

@@ -10,7 +10,7 @@ using Xunit;
 public class OnlineTests : GameTest
 {
     static readonly HttpClient http = new HttpClient();
-    const string PlayerChart = "TITLE:{0}\nCOMPOSE:{1}\nBPM:120\nSONGVOL:80\nOFFSET:0\nBEAT:4\n\nDIFFICULTY:NORMAL,0\n#START\n1:1,0,1:2,0\n#END\n";
+    const string PlayerChart = "TITLE:{0}\nCOMPOSE:{1}\nBPM:120\nSONGVOL:80\nOFFSET:0\nBEAT:4\n\nDIFFICULTY:NORMAL,0\n#START\n1:1,0,1:2,0\n#END\n// おわり\n";
 
     string Post(string url, Dictionary<string, string> fields) =>
         http.PostAsync(url, new FormUrlEncodedContent(fields)).Result.Content.ReadAsStringAsync().Result;
@@ -92,6 +92,13 @@ public class OnlineTests : GameTest
         Run("click song_plate (6)/Button", "wait 4");
         Assert.Equal("曲A", Text("detail_title"));
 
+        string chartURL = manager.charts[0].chartURL;
+        manager.charts[0].chartURL += "x";                    // 譜面を取れなければ始めず、何も残さない
+        Run("key Return");
+        Assert.Contains("HTTP/1.1 404 Not Found", log);
+        Assert.DoesNotContain(log, l => l.Contains("Exception"));
+        Assert.False(File.Exists(Asset("Data/Download/p1.chart")));
+        manager.charts[0].chartURL = chartURL;
         Run("key Return");
         Assert.Equal("GameScene3D", Engine.activeScene);
         Assert.True(File.Exists(Asset("Data/Download/p1.chart")));

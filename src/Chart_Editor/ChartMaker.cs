@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System;
 using System.IO;
+using System.Globalization;
 
 /// <summary>
 /// Main script of the chart editor with UI logic and chart management.
@@ -57,7 +58,7 @@ public class ChartMaker : MonoBehaviour
                     }
                     else if (note.type == 3)
                     {
-                        str.Add(string.Format("{0}{{{1}}}:{2}", (int)note.type, note.longBeat, lane));
+                        str.Add(string.Format(CultureInfo.InvariantCulture, "{0}{{{1}}}:{2}", (int)note.type, note.longBeat, lane));
                     }
                 }
                 line.Add(string.Join("&", str));
@@ -972,9 +973,9 @@ public class ChartMaker : MonoBehaviour
             chartText = chartText + "WAVE:" + chart.wav + "\n";
         }
 
-        chartText += string.Format("BPM:{0}\n", chart.bpm);
-        chartText += string.Format("SONGVOL:{0}\n", chart.songVol);
-        chartText += string.Format("OFFSET:{0}\n", chart.offset);
+        chartText += string.Format(CultureInfo.InvariantCulture, "BPM:{0}\n", chart.bpm);
+        chartText += string.Format(CultureInfo.InvariantCulture, "SONGVOL:{0}\n", chart.songVol);
+        chartText += string.Format(CultureInfo.InvariantCulture, "OFFSET:{0}\n", chart.offset);
         chartText += string.Format("BEAT:{0}\n\n", chart.beat.ToString());
 
         for (int i = 0; i < 3; i++)
@@ -986,11 +987,11 @@ public class ChartMaker : MonoBehaviour
                 chartText = chartText + "#START\n";
                 if (measures[i][0].scrollSpeed != 1f)
                 {
-                    chartText += string.Format("#SCROLLSPEED {0}\n", measures[i][0].scrollSpeed);
+                    chartText += string.Format(CultureInfo.InvariantCulture, "#SCROLLSPEED {0}\n", measures[i][0].scrollSpeed);
                 }
                 if (measures[i][0].bpm != chart.bpm)
                 {
-                    chartText += string.Format("#BPMCHANGE {0}\n", measures[i][0].bpm);
+                    chartText += string.Format(CultureInfo.InvariantCulture, "#BPMCHANGE {0}\n", measures[i][0].bpm);
                 }
                 if (measures[i][0].beat != chart.beat)
                 {
@@ -998,7 +999,7 @@ public class ChartMaker : MonoBehaviour
                 }
                 if (measures[i][0].delay != 0)
                 {
-                    chartText += string.Format("#DELAY {0}\n", measures[i][0].delay);
+                    chartText += string.Format(CultureInfo.InvariantCulture, "#DELAY {0}\n", measures[i][0].delay);
                 }
 
                 chartText = chartText + measures[i][0].ToString() + "\n";
@@ -1007,11 +1008,11 @@ public class ChartMaker : MonoBehaviour
                 {
                     if (measures[i][j].scrollSpeed != measures[i][j - 1].scrollSpeed)
                     {
-                        chartText += string.Format("#SCROLLSPEED {0}\n", measures[i][j].scrollSpeed);
+                        chartText += string.Format(CultureInfo.InvariantCulture, "#SCROLLSPEED {0}\n", measures[i][j].scrollSpeed);
                     }
                     if (measures[i][j].bpm != measures[i][j - 1].bpm)
                     {
-                        chartText += string.Format("#BPMCHANGE {0}\n", measures[i][j].bpm);
+                        chartText += string.Format(CultureInfo.InvariantCulture, "#BPMCHANGE {0}\n", measures[i][j].bpm);
                     }
                     if (measures[i][j].beat != measures[i][j - 1].beat)
                     {
@@ -1019,7 +1020,7 @@ public class ChartMaker : MonoBehaviour
                     }
                     if (measures[i][j].delay != 0)
                     {
-                        chartText += string.Format("#DELAY {0}\n", measures[i][j].delay);
+                        chartText += string.Format(CultureInfo.InvariantCulture, "#DELAY {0}\n", measures[i][j].delay);
                     }
 
                     chartText = chartText + measures[i][j].ToString() + "\n";
@@ -1582,16 +1583,16 @@ public class ChartMaker : MonoBehaviour
 							c.illustrator = strings[1];
 							break;
 						case "BPM":
-							c.bpm = float.Parse(strings[1]);
+							c.bpm = float.Parse(strings[1], CultureInfo.InvariantCulture);
 							break;
 						case "OFFSET":
-							c.offset = float.Parse(strings[1]);
+							c.offset = float.Parse(strings[1], CultureInfo.InvariantCulture);
 							break;
 						case "BEAT":
 							c.beat = int.Parse(strings[1]);
 							break;
 						case "SONGVOL":
-							c.songVol = float.Parse(strings[1]);
+							c.songVol = float.Parse(strings[1], CultureInfo.InvariantCulture);
 							break;
 						case "WAVE":
 							c.wav = text.Replace("WAVE:", "");
@@ -1619,11 +1620,11 @@ public class ChartMaker : MonoBehaviour
 										{
 											if (text.Contains("#SCROLLTIME"))
 											{
-												speed = 1f / (float.Parse(text.Replace("#SCROLLTIME ", "")));
+												speed = 1f / (float.Parse(text.Replace("#SCROLLTIME ", ""), CultureInfo.InvariantCulture));
 											}
 											else if (text.Contains("#SCROLLSPEED"))
 											{
-												speed = (float.Parse(text.Replace("#SCROLLSPEED ", "")));
+												speed = (float.Parse(text.Replace("#SCROLLSPEED ", ""), CultureInfo.InvariantCulture));
 											}
 											else if (text.Contains("#BEAT"))
 											{
@@ -1631,11 +1632,11 @@ public class ChartMaker : MonoBehaviour
 											}
 											else if (text.Contains("#BPMCHANGE"))
 											{
-												loadedBPM = (float.Parse(text.Replace("#BPMCHANGE ", "")));
+												loadedBPM = (float.Parse(text.Replace("#BPMCHANGE ", ""), CultureInfo.InvariantCulture));
 											}
 											else if (text.Contains("#DELAY"))
 											{
-												delay = (float.Parse(text.Replace("#DELAY ", "")));
+												delay = (float.Parse(text.Replace("#DELAY ", ""), CultureInfo.InvariantCulture));
 											}
 										}
 										else
@@ -1682,7 +1683,7 @@ public class ChartMaker : MonoBehaviour
 														if (extractedStrippedNotes[o][0] == '3' && extractedStrippedNotes[o].Contains("{") && extractedStrippedNotes[o].Contains("}"))
 														{
 															string s = extract(extractedStrippedNotes[o], "{}")[0];
-															float val = float.Parse(s);
+															float val = float.Parse(s, CultureInfo.InvariantCulture);
 															extractedStrippedNotes[o] = extractedStrippedNotes[o].Replace("{" + s + "}", "");
 															string[] chars = extractedStrippedNotes[o].Split(':');
 															c2.type = int.Parse(chars[0]);
@@ -1781,16 +1782,16 @@ public class ChartMaker : MonoBehaviour
 					chart.illustrator = strings[1];
 					break;
 				case "BPM":
-					chart.bpm = float.Parse(strings[1]);
+					chart.bpm = float.Parse(strings[1], CultureInfo.InvariantCulture);
 					break;
 				case "OFFSET":
-					chart.offset = float.Parse(strings[1]);
+					chart.offset = float.Parse(strings[1], CultureInfo.InvariantCulture);
 					break;
 				case "BEAT":
 					chart.beat = int.Parse(strings[1]);
 					break;
 				case "SONGVOL":
-					chart.songVol = float.Parse(strings[1]);
+					chart.songVol = float.Parse(strings[1], CultureInfo.InvariantCulture);
 					break;
 				case "WAVE":
 					chart.wav = text.Replace("WAVE:", "");
@@ -1820,11 +1821,11 @@ public class ChartMaker : MonoBehaviour
 
 									if (text.Contains("#SCROLLTIME"))
 									{
-										speed = 1f / (float.Parse(text.Replace("#SCROLLTIME ", "")));
+										speed = 1f / (float.Parse(text.Replace("#SCROLLTIME ", ""), CultureInfo.InvariantCulture));
 									}
 									else if (text.Contains("#SCROLLSPEED"))
 									{
-										speed = (float.Parse(text.Replace("#SCROLLSPEED ", "")));
+										speed = (float.Parse(text.Replace("#SCROLLSPEED ", ""), CultureInfo.InvariantCulture));
 									}
 									else if (text.Contains("#BEAT"))
 									{
@@ -1832,11 +1833,11 @@ public class ChartMaker : MonoBehaviour
 									}
 									else if (text.Contains("#BPMCHANGE"))
 									{
-										bpm = (float.Parse(text.Replace("#BPMCHANGE ", "")));
+										bpm = (float.Parse(text.Replace("#BPMCHANGE ", ""), CultureInfo.InvariantCulture));
 									}
 									else if (text.Contains("#DELAY"))
 									{
-										delay = (float.Parse(text.Replace("#DELAY ", "")));
+										delay = (float.Parse(text.Replace("#DELAY ", ""), CultureInfo.InvariantCulture));
 									}
 
 								}
@@ -1883,7 +1884,7 @@ public class ChartMaker : MonoBehaviour
 												if (extractedStrippedNotes[o][0] == '3' && extractedStrippedNotes[o].Contains("{") && extractedStrippedNotes[o].Contains("}"))
 												{
 													string s = extract(extractedStrippedNotes[o], "{}")[0];
-													float val = float.Parse(s);
+													float val = float.Parse(s, CultureInfo.InvariantCulture);
 													extractedStrippedNotes[o] = extractedStrippedNotes[o].Replace("{" + s + "}", "");
 													string[] chars = extractedStrippedNotes[o].Split(':');
 													c.type = int.Parse(chars[0]);

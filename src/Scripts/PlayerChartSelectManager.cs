@@ -6,6 +6,7 @@ using UnityEngine.SceneManagement;
 using System.Linq;
 using System.IO;
 using System;
+using System.Globalization;
 
 public class PlayerChartSelectManager : MonoBehaviour
 {
@@ -171,15 +172,25 @@ public class PlayerChartSelectManager : MonoBehaviour
                 www.downloadHandler = new DownloadHandlerFile(Application.dataPath + "/Data/Download/" + charts[selectedChart].songID + ".chart");
                 www.SendWebRequest();
                 while (!www.isDone) yield return null;
+                if (www.result != UnityWebRequest.Result.Success)
+                {
+                    Debug.Log(www.error);
+                    if (File.Exists(Application.dataPath + "/Data/Download/" + charts[selectedChart].songID + ".chart")) File.Delete(Application.dataPath + "/Data/Download/" + charts[selectedChart].songID + ".chart");
+                    yield break;
+                }
             }
         }
         StreamReader sr = new StreamReader(Application.dataPath + "/Data/Download/" + charts[selectedChart].songID + ".chart");
         while (!sr.EndOfStream)
         {
             string line = sr.ReadLine();
-            while (line.Contains("//"))
+            while (line != null && line.Contains("//"))
             {
                 line = sr.ReadLine();
+            }
+            if (line == null)
+            {
+                break;
             }
 
             if (line == "#START")
@@ -202,19 +213,20 @@ public class PlayerChartSelectManager : MonoBehaviour
                     charts[selectedChart].composer = data[1];
                     break;
                 case "BPM":
-                    charts[selectedChart].bpm = float.Parse(data[1]);
+                    charts[selectedChart].bpm = float.Parse(data[1], CultureInfo.InvariantCulture);
                     break;
                 case "OFFSET":
-                    charts[selectedChart].offset = float.Parse(data[1]);
+                    charts[selectedChart].offset = float.Parse(data[1], CultureInfo.InvariantCulture);
                     break;
                 case "BEAT":
                     charts[selectedChart].beat = int.Parse(data[1]);
                     break;
                 case "SONGVOL":
-                    charts[selectedChart].songVol = float.Parse(data[1]) / 100;
+                    charts[selectedChart].songVol = float.Parse(data[1], CultureInfo.InvariantCulture) / 100;
                     break;
             }
         }
+        sr.Close();
 
         charts[selectedChart].level[1] = 0;
         GameData.chart = charts[selectedChart];
@@ -227,9 +239,10 @@ public class PlayerChartSelectManager : MonoBehaviour
         using (UnityWebRequest www = UnityWebRequestMultimedia.GetAudioClip(URL, AudioType.MPEG))
         {
             yield return www.SendWebRequest();
-            if (www.result == UnityWebRequest.Result.ConnectionError)
+            if (www.result != UnityWebRequest.Result.Success)
             {
                 Debug.Log(www.error);
+                bgm.clip = null;
             }
             else
             {

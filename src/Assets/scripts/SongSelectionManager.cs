@@ -7,6 +7,7 @@ using UnityEngine;
 using static SaveDataManager;
 using UnityEngine.Networking;
 using UnityEngine.SceneManagement;
+using System.Globalization;
 
 public class SongSelectionManager : MonoBehaviour
 {
@@ -116,17 +117,17 @@ public class SongSelectionManager : MonoBehaviour
                         }
                         break;
                     case "BPM":
-                        chart.bpm = float.Parse(token[1]);
+                        chart.bpm = float.Parse(token[1], CultureInfo.InvariantCulture);
                         break;
                     case "OFFSET":
-                        chart.offset = float.Parse(token[1]);
+                        chart.offset = float.Parse(token[1], CultureInfo.InvariantCulture);
                         break;
                     case "BEAT":
                         chart.beat = int.Parse(token[1]);
                         break;
 
                     case "SONGVOL":
-                        chart.songVol = float.Parse(token[1]) / 100;
+                        chart.songVol = float.Parse(token[1], CultureInfo.InvariantCulture) / 100;
                         break;
 
                     case "UNLOCK":
@@ -213,12 +214,14 @@ public class SongSelectionManager : MonoBehaviour
                     scroll_up = true;
                     scrolling = true;
                     scroll_amount = 0;
+                    lastScrollTime = 0f;
                 }
                 else if (scroll < 0)
                 {
                     scroll_down = true;
                     scrolling = true;
                     scroll_amount = 0;
+                    lastScrollTime = 0f;
                 }
             }
 
@@ -344,9 +347,10 @@ public class SongSelectionManager : MonoBehaviour
         {
             yield return www.SendWebRequest();
 
-            if (www.result == UnityWebRequest.Result.ConnectionError)
+            if (www.result != UnityWebRequest.Result.Success)
             {
                 Debug.Log(www.error);
+                bgm.clip = null;
             }
             else
             {

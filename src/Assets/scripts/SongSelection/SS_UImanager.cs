@@ -337,6 +337,12 @@ public class SS_UImanager : MonoBehaviour
         tex.LoadImage(bytes);
 
         Sprite sp = Sprite.Create(tex, new Rect(0, 0, tex.width, tex.height), Vector2.zero);
+        //前のジャケットを破棄
+        if (Jacket_image.sprite != null)
+        {
+            Destroy(Jacket_image.sprite.texture);
+            Destroy(Jacket_image.sprite);
+        }
         Jacket_image.sprite = sp;
 
         Color32[] pixels = tex.GetPixels32();

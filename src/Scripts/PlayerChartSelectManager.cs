@@ -164,23 +164,24 @@ public class PlayerChartSelectManager : MonoBehaviour
     IEnumerator StartPlaying()
     {
         //ダウンロードして譜面情報取得
-        if (!File.Exists(Application.dataPath + "/Data/Download/" + charts[selectedChart].songID + ".chart"))
+        string path = Application.dataPath + "/Data/Download/" + charts[selectedChart].songID + ".chart";
+        if (!File.Exists(path))
         {
             Debug.Log("譜面をダウンロード中");
             using (UnityWebRequest www = UnityWebRequest.Get(charts[selectedChart].chartURL))
             {
-                www.downloadHandler = new DownloadHandlerFile(Application.dataPath + "/Data/Download/" + charts[selectedChart].songID + ".chart");
+                www.downloadHandler = new DownloadHandlerFile(path);
                 www.SendWebRequest();
                 while (!www.isDone) yield return null;
                 if (www.result != UnityWebRequest.Result.Success)
                 {
                     Debug.Log(www.error);
-                    if (File.Exists(Application.dataPath + "/Data/Download/" + charts[selectedChart].songID + ".chart")) File.Delete(Application.dataPath + "/Data/Download/" + charts[selectedChart].songID + ".chart");
+                    if (File.Exists(path)) File.Delete(path);
                     yield break;
                 }
             }
         }
-        StreamReader sr = new StreamReader(Application.dataPath + "/Data/Download/" + charts[selectedChart].songID + ".chart");
+        StreamReader sr = new StreamReader(path);
         while (!sr.EndOfStream)
         {
             string line = sr.ReadLine();

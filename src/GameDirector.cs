@@ -212,7 +212,7 @@ public class GameDirector : MonoBehaviour
         }
 
         //ファイルを開く
-        StreamReader sr = new StreamReader(_path);
+        using StreamReader sr = new StreamReader(_path);
         while (!sr.EndOfStream)
         {
             string line = sr.ReadLine();
@@ -557,7 +557,7 @@ public class GameDirector : MonoBehaviour
         {
             yield return www.SendWebRequest();
 
-            if (www.result == UnityWebRequest.Result.ConnectionError)
+            if (www.result != UnityWebRequest.Result.Success)
             {
                 Debug.Log(www.error);
             }

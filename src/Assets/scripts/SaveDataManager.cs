@@ -141,6 +141,7 @@ public static class SaveDataManager
             }
             catch
             {
+                data.player_name = player_name;
                 saveData = data;
                 Save(player_name);
             }

@@ -57,7 +57,7 @@ public class SongSelectionManager : MonoBehaviour
             Chart chart = new Chart();
             chart.chartFile = Path.GetFileName(allChartFiles[i]);
 
-            StreamReader reader = new StreamReader(allChartFiles[i]);
+            using StreamReader reader = new StreamReader(allChartFiles[i]);
 
             while (!reader.EndOfStream)
             {

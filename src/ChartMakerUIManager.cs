@@ -56,7 +56,7 @@ public class ChartMaker_HomeManager : MonoBehaviour
             _chart.chartFile = ifChartPath.text;
 
             //ファイルを開く
-            StreamReader sr = new StreamReader(ifChartPath.text);
+            using StreamReader sr = new StreamReader(ifChartPath.text);
 
             //譜面データの取得
             while (!sr.EndOfStream)
@@ -157,7 +157,6 @@ public class ChartMaker_HomeManager : MonoBehaviour
                         break;
                 }
             }
-            sr.Close();
 
             GameData.debugMode = true;
             GameData.editMode = false;

@@ -181,7 +181,7 @@ public class PlayerChartSelectManager : MonoBehaviour
                 }
             }
         }
-        StreamReader sr = new StreamReader(path);
+        using StreamReader sr = new StreamReader(path);
         while (!sr.EndOfStream)
         {
             string line = sr.ReadLine();
@@ -227,7 +227,6 @@ public class PlayerChartSelectManager : MonoBehaviour
                     break;
             }
         }
-        sr.Close();
 
         charts[selectedChart].level[1] = 0;
         GameData.chart = charts[selectedChart];

@@ -116,7 +116,7 @@ public class GameDirector : MonoBehaviour
 
     public bool isStoryMode = false;
 
-    int noteCouonter2;
+    int passedNoteCounter;
 
     // Start is called before the first frame update
 
@@ -291,7 +291,7 @@ public class GameDirector : MonoBehaviour
             else
             {
                 float oneMeasureTime = 60f / bpm * beat;
-                float relatvieTime = 0;//譜面ごとの時刻
+                float relativeTime = 0;//譜面ごとの時刻
 
                 //iは拍番号
 
@@ -327,7 +327,7 @@ public class GameDirector : MonoBehaviour
                                 note.longBeatNum = beatNum;
                                 _notes[j] = _notes[j].Replace("{" + strInBrackets + "}", "");
                                 string[] info = _notes[j].Split(':');
-                                note.time = delay + relatvieTime;
+                                note.time = delay + relativeTime;
                                 note.type = int.Parse(info[0]) - 1;
                                 note.gate = int.Parse(info[1]) - 1;
                                 if (!IsValidGate(note.gate))
@@ -359,7 +359,7 @@ public class GameDirector : MonoBehaviour
                                 string strInBrackets = extract(_notes[j], "{}")[0];
                                 _notes[j] = _notes[j].Replace("{" + strInBrackets + "}", "");
                                 string[] info = _notes[j].Split(':');
-                                note.time = delay + relatvieTime;
+                                note.time = delay + relativeTime;
                                 note.type = int.Parse(info[0]) - 1;
                                 note.gate = int.Parse(info[1]) - 1;
                                 if (!IsValidGate(note.gate))
@@ -369,24 +369,24 @@ public class GameDirector : MonoBehaviour
                                 note.scrollTime = scrollTime / SaveDataManager.saveData.settings.scrollSpeed;
 
                                 //()ごとに取り出す
-                                string[] vextors = extract(strInBrackets, "()");
+                                string[] vectors = extract(strInBrackets, "()");
                                 //ベクトルを記録していくリスト
                                 List<Vector3> _motion = new List<Vector3>();
                                 //直前のノーツの座標
                                 Vector3 previousVector = instantiatePos[note.gate];
-                                for (int k = 0; k < vextors.Length; k++)
+                                for (int k = 0; k < vectors.Length; k++)
                                 {
                                     int num = 0;
                                     //補間か否か
-                                    if (vextors[k] == "")
+                                    if (vectors[k] == "")
                                     {
                                         Vector3 _vec = instantiatePos[note.gate] + new Vector3(0, 0, -100);
-                                        while (num + k < vextors.Length)
+                                        while (num + k < vectors.Length)
                                         {
                                             //補間されていない部分のベクトルの値
-                                            if (vextors[num + k] != "")
+                                            if (vectors[num + k] != "")
                                             {
-                                                string[] _ = vextors[num + k].Split(';');
+                                                string[] _ = vectors[num + k].Split(';');
                                                 _vec = new Vector3(float.Parse(_[0], CultureInfo.InvariantCulture), float.Parse(_[1], CultureInfo.InvariantCulture), float.Parse(_[2], CultureInfo.InvariantCulture));
                                                 break;
                                             }
@@ -398,7 +398,7 @@ public class GameDirector : MonoBehaviour
                                     }
                                     else
                                     {
-                                        string[] _ = vextors[k].Split(';');
+                                        string[] _ = vectors[k].Split(';');
                                         Vector3 newVector = new Vector3(float.Parse(_[0], CultureInfo.InvariantCulture), float.Parse(_[1], CultureInfo.InvariantCulture), float.Parse(_[2], CultureInfo.InvariantCulture));
                                         previousVector = newVector;
                                         _motion.Add(newVector);
@@ -411,7 +411,7 @@ public class GameDirector : MonoBehaviour
                             else
                             {
                                 string[] info = _notes[j].Split(':');
-                                note.time = delay + relatvieTime;
+                                note.time = delay + relativeTime;
                                 note.type = int.Parse(info[0]) - 1;
                                 note.gate = int.Parse(info[1]) - 1;
                                 if (!IsValidGate(note.gate))
@@ -457,7 +457,7 @@ public class GameDirector : MonoBehaviour
                         }
                     }
 
-                    relatvieTime += oneMeasureTime / EachData.Length;
+                    relativeTime += oneMeasureTime / EachData.Length;
                 }
 
 
@@ -658,13 +658,13 @@ public class GameDirector : MonoBehaviour
                 }
             }
 
-            if (noteCouonter2 < notesList.Count && (initialNoteTime + notesList[noteCouonter2].time > AudioSettings.dspTime ? initialNoteTime + notesList[noteCouonter2].time - AudioSettings.dspTime : 0) == 0)
+            if (passedNoteCounter < notesList.Count && (initialNoteTime + notesList[passedNoteCounter].time > AudioSettings.dspTime ? initialNoteTime + notesList[passedNoteCounter].time - AudioSettings.dspTime : 0) == 0)
             {
                 if (autoPlay)
                 {
                     se[0].Play();
                 }
-                noteCouonter2++;
+                passedNoteCounter++;
             }
 
             if (Input.GetKeyDown(KeyCode.F11))

@@ -143,10 +143,10 @@ public class ChartMaker : MonoBehaviour
     /// <summary>Line renderers for long note display.</summary>
     private List<GameObject> longNoteLines = new List<GameObject>();
     /// <summary>Markers currently present.</summary>
-    private List<GameObject> presentMakers = new List<GameObject>();
+    private List<GameObject> presentMarkers = new List<GameObject>();
     /// <summary>All prefab markers instantiated.</summary>
     private List<GameObject> Markers = new List<GameObject>();
-    /// <summary>Input field for lane per beat setting.</summary>
+    /// <summary>Input field for lines per beat setting.</summary>
     public TMP_InputField ifLPB;
     /// <summary>Input field for long note duration.</summary>
     public TMP_InputField ifLong;
@@ -220,7 +220,7 @@ public class ChartMaker : MonoBehaviour
     public AudioSource bgm;
     /// <summary>Audio source for sound effects.</summary>
     public AudioSource se;
-    /// <summary>Number of lanes per beat.</summary>
+    /// <summary>Number of lines per beat.</summary>
     public int lpb = 1;
     /// <summary>Current BPM.</summary>
     private float bpm;
@@ -435,7 +435,7 @@ public class ChartMaker : MonoBehaviour
     /// </summary>
     public void NextChart(bool next)
     {
-        int mod3(int a, int b)
+        int mod(int a, int b)
         {
             int result = 0;
             if (a < 0)
@@ -457,11 +457,11 @@ public class ChartMaker : MonoBehaviour
         {
             if (next)
             {
-                selectedChart = mod3(selectedChart + 1, numberOfCharts);
+                selectedChart = mod(selectedChart + 1, numberOfCharts);
             }
             else
             {
-                selectedChart = mod3(selectedChart - 1, numberOfCharts);
+                selectedChart = mod(selectedChart - 1, numberOfCharts);
             }
             tChart.text = SaveDataManager.saveData.playerCharts[selectedChart].title + "\n" + SaveDataManager.saveData.playerCharts[selectedChart].wavPath;
         }
@@ -679,7 +679,7 @@ public class ChartMaker : MonoBehaviour
 		DrawLongNotes(selectedMeasure);
 	}
     /// <summary>
-    /// Increase or decrease lanes per beat.
+    /// Increase or decrease lines per beat.
     /// </summary>
     /// <param name="b">True to increase, false to decrease.</param>
     public void IncreaseLPB(bool b)
@@ -719,7 +719,7 @@ public class ChartMaker : MonoBehaviour
     /// <summary>
     /// Draws board lines from lpb passed.
     /// </summary>
-    /// <param name="count">Number of lanes per beat.</param>
+    /// <param name="count">Number of lines per beat.</param>
 
     private void DrawLines(int count) {
         selectedBeat = 0;

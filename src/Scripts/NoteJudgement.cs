@@ -4,7 +4,7 @@ using UnityEngine.Serialization;
 
 public class NoteJudgement : MonoBehaviour
 {
-    private string[] _dict = { "d", "f", "j","k","e","r","u","i"};   // keyboard config
+    private string[] _laneKeys = { "d", "f", "j","k","e","r","u","i"};   // keyboard config
     [FormerlySerializedAs("gamedirector")] public GameDirector gameDirector;
     [FormerlySerializedAs("uimanager")] public UImanager uiManager;
     private static int[] _gateNoteNum = new int[8];       // 今見てる音符のindex
@@ -48,7 +48,7 @@ public class NoteJudgement : MonoBehaviour
                         uiManager.Judgement(i, "miss");
                         gameDirector.UpdateScore("miss", "");
                         _gateNoteNum[i] += 1;
-                    }else if(i / 4 == isLaneUp && Input.GetKeyDown(_dict[(i%4)])) {
+                    }else if(i / 4 == isLaneUp && Input.GetKeyDown(_laneKeys[(i%4)])) {
                         Judge(i % 4);
                     };
                 }
@@ -121,7 +121,7 @@ public class NoteJudgement : MonoBehaviour
             double longBeatTime = gameDirector.initialNoteTime + gameDirector.notes[x, _gateNoteNum[x]].longNoteTimes[longBeatNum];
             if (AudioSettings.dspTime > longBeatTime)
             {
-                if (Input.GetKey(_dict[x % 4]))
+                if (Input.GetKey(_laneKeys[x % 4]))
                 {
                     gameDirector.UpdateScore("perfect", "");
                     uiManager.Judgement(x, "perfect");

@@ -187,10 +187,7 @@ public class StoryController : MonoBehaviour
         Debug.Log(args + " is clicked!!");
 
         //ファイルの指定
-        char A = args[0];
-        char B = args[1];
-
-        LoadText(A, B);
+        LoadText(args[0], args[1]);
         StoryProceed();
     }
 

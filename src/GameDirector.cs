@@ -188,7 +188,7 @@ public class GameDirector : MonoBehaviour
 
         if (GameData.editMode || GameData.testPlay)
         {
-            waveFile = GameData.chart.wav.ToString();
+            waveFile = GameData.chart.wav;
         }
 
         Debug.Log(GameData.chart.offset);
@@ -199,7 +199,7 @@ public class GameDirector : MonoBehaviour
         string _path = "";
         if (GameData.editMode || GameData.testPlay)
         {
-            _path = chart.ToString();
+            _path = chart;
         }
         else
         {
@@ -497,7 +497,7 @@ public class GameDirector : MonoBehaviour
         num_eachgate = new int[8];
         for (int i = 0; i < notesList.Count; i++)
         {
-            notes[(int)notesList[i].gate, num_eachgate[notesList[i].gate]] = notesList[i];
+            notes[notesList[i].gate, num_eachgate[notesList[i].gate]] = notesList[i];
             num_eachgate[notesList[i].gate]++;
         }
 

@@ -123,12 +123,12 @@ public class PlayerChart_SS_UIManager : MonoBehaviour
         detail_title.text = pcsm.charts[pcsm.selectedChart].songTitle;
         detail_composer.text = pcsm.charts[pcsm.selectedChart].composer ?? "";
         detail_author.text = pcsm.charts[pcsm.selectedChart].chartEditor ?? "";
-        detail_plays.text = pcsm.charts[pcsm.selectedChart].plays.ToString() ?? "";
+        detail_plays.text = pcsm.charts[pcsm.selectedChart].plays.ToString();
 
         string resStr = "未プレイ";
         if (SaveDataManager.GetScore(pcsm.charts[pcsm.selectedChart].songID, "NORMAL") != -1)
             resStr = $"{SaveDataManager.GetScore(pcsm.charts[pcsm.selectedChart].songID, "NORMAL")} / {SaveDataManager.GetResult(pcsm.charts[pcsm.selectedChart].songID, "NORMAL")}";
-        detail_result.text = resStr ?? "";
+        detail_result.text = resStr;
 
 
         playBGM = StartCoroutine(pcsm.PlayBGM(pcsm.charts[pcsm.selectedChart].wavURL));
@@ -289,12 +289,12 @@ public class PlayerChart_SS_UIManager : MonoBehaviour
         detail_title.text = pcsm.charts[pcsm.selectedChart].songTitle;
         detail_composer.text = pcsm.charts[pcsm.selectedChart].composer ?? "";
         detail_author.text = pcsm.charts[pcsm.selectedChart].chartEditor ?? "";
-        detail_plays.text = pcsm.charts[pcsm.selectedChart].plays.ToString() ?? "";
+        detail_plays.text = pcsm.charts[pcsm.selectedChart].plays.ToString();
 
         string resStr = "未プレイ";
         if (SaveDataManager.GetScore(pcsm.charts[pcsm.selectedChart].songID, "NORMAL") != -1)
             resStr = $"{SaveDataManager.GetScore(pcsm.charts[pcsm.selectedChart].songID, "NORMAL")} / {SaveDataManager.GetResult(pcsm.charts[pcsm.selectedChart].songID, "NORMAL")}";
-        detail_result.text = resStr ?? "";
+        detail_result.text = resStr;
 
 
         if (playBGM != null)
@@ -456,12 +456,12 @@ public class PlayerChart_SS_UIManager : MonoBehaviour
         detail_title.text = pcsm.charts[pcsm.selectedChart].songTitle;
         detail_composer.text = pcsm.charts[pcsm.selectedChart].composer ?? "";
         detail_author.text = pcsm.charts[pcsm.selectedChart].chartEditor ?? "";
-        detail_plays.text = pcsm.charts[pcsm.selectedChart].plays.ToString() ?? "";
+        detail_plays.text = pcsm.charts[pcsm.selectedChart].plays.ToString();
 
         string resStr = "未プレイ";
         if (SaveDataManager.GetScore(pcsm.charts[pcsm.selectedChart].songID, "NORMAL") != -1)
             resStr = $"{SaveDataManager.GetScore(pcsm.charts[pcsm.selectedChart].songID, "NORMAL")} / {SaveDataManager.GetResult(pcsm.charts[pcsm.selectedChart].songID, "NORMAL")}";
-        detail_result.text = resStr ?? "";
+        detail_result.text = resStr;
 
 
         if (playBGM != null)

@@ -58,7 +58,7 @@ public class ChartMaker : MonoBehaviour
                     }
                     else if (note.type == 3)
                     {
-                        str.Add(string.Format(CultureInfo.InvariantCulture, "{0}{{{1}}}:{2}", (int)note.type, note.longBeat, lane));
+                        str.Add(string.Format(CultureInfo.InvariantCulture, "{0}{{{1}}}:{2}", note.type, note.longBeat, lane));
                     }
                 }
                 line.Add(string.Join("&", str));
@@ -1152,11 +1152,10 @@ public class ChartMaker : MonoBehaviour
                         }
                         measures[d][i].bpm = chart.bpm;
                     }
-                    float time = 0;
-                    measures[d][0].time = time;
+                    measures[d][0].time = 0;
 
                     // 初めの小節以外の時間の計算
-                    for (int i = 0; i < Enumerable.Count(measures[d]) - 1; i++)
+                    for (int i = 0; i < measures[d].Count - 1; i++)
                     {
                         measures[d][i + 1].time = measures[d][i].time + 60 / measures[d][i].bpm * measures[d][i].beat + measures[d][i + 1].delay; 
                     }
@@ -1173,9 +1172,8 @@ public class ChartMaker : MonoBehaviour
 
 						measures[d][i].beat = chart.beat;
 					}
-					float time = 0;
-					measures[d][0].time = time;
-					for (int i = 0; i < Enumerable.Count(measures[d]) - 1; i++)
+					measures[d][0].time = 0;
+					for (int i = 0; i < measures[d].Count - 1; i++)
 					{
 						measures[d][i + 1].time = measures[d][i].time + 60 / measures[d][i].bpm * measures[d][i].beat + measures[d][i + 1].delay;
 					}
@@ -1212,9 +1210,8 @@ public class ChartMaker : MonoBehaviour
                     }
                     measures[difficulty][i].bpm = bpm;
                 }
-                float time = 0;
-                measures[difficulty][0].time = time;
-                for (int i = 0; i < Enumerable.Count(measures[difficulty]) - 1; i++)
+                measures[difficulty][0].time = 0;
+                for (int i = 0; i < measures[difficulty].Count - 1; i++)
                 {
                     measures[difficulty][i + 1].time = measures[difficulty][i].time + 60 / measures[difficulty][i].bpm * measures[difficulty][i].beat + measures[difficulty][i + 1].delay;
                 }
@@ -1231,9 +1228,8 @@ public class ChartMaker : MonoBehaviour
                     }
                     measures[difficulty][i].beat = beat;
                 }
-                float time = 0;
-                measures[difficulty][0].time = time;
-                for (int i = 0; i < Enumerable.Count(measures[difficulty]) - 1; i++)
+                measures[difficulty][0].time = 0;
+                for (int i = 0; i < measures[difficulty].Count - 1; i++)
                 {
                     measures[difficulty][i + 1].time = measures[difficulty][i].time + 60 / measures[difficulty][i].bpm * measures[difficulty][i].beat + measures[difficulty][i + 1].delay;
                 }
@@ -1280,7 +1276,7 @@ public class ChartMaker : MonoBehaviour
             }
             else
 			{
-                lpb = Enumerable.Count(measures[difficulty][selectedMeasure + 1].simulNotes);
+                lpb = measures[difficulty][selectedMeasure + 1].simulNotes.Count;
                 ifLPB.text = lpb.ToString();
             }
             Clear_Markers(measures[difficulty][selectedMeasure]);
@@ -1294,7 +1290,7 @@ public class ChartMaker : MonoBehaviour
             {
                 Clear_Markers(measures[difficulty][selectedMeasure]);
                 selectedMeasure -= 1;
-                lpb = Enumerable.Count(measures[difficulty][selectedMeasure].simulNotes);
+                lpb = measures[difficulty][selectedMeasure].simulNotes.Count;
                 ifLPB.text = lpb.ToString();
                 ReDraw(measures[difficulty][selectedMeasure]);
                 tMeasure.text = string.Format("{0}小節目(全{1}小節)", selectedMeasure + 1, measures[difficulty].Count);
@@ -1312,7 +1308,7 @@ public class ChartMaker : MonoBehaviour
         {
             Clear_Markers(measures[difficulty][selectedMeasure]);
             selectedMeasure = m;
-            lpb = Enumerable.Count(measures[difficulty][selectedMeasure].simulNotes);
+            lpb = measures[difficulty][selectedMeasure].simulNotes.Count;
             ifLPB.text = lpb.ToString();
             ReDraw(measures[difficulty][selectedMeasure]);
             tMeasure.text = string.Format("{0}小節目(全{1}小節)", selectedMeasure + 1, measures[difficulty].Count);
@@ -1952,7 +1948,7 @@ public class ChartMaker : MonoBehaviour
 		foreach(List<Measure> l in measures)
 		{
 			l[0].time = 0;
-			for (int i = 0; i < Enumerable.Count(l) - 1; i++)
+			for (int i = 0; i < l.Count - 1; i++)
 			{
 				l[i + 1].time = l[i].time + 60 / l[i].bpm * l[i].beat + l[i + 1].delay;
 			}
@@ -1979,7 +1975,7 @@ public class ChartMaker : MonoBehaviour
 					{
 						if (m.simulNotes[k][l].type != 0)
 						{
-							m.simulNotes[k][l].noteMarker = Instantiate(Markers[m.simulNotes[k][l].type - 1] as GameObject, new Vector3(-9.1f + 19f * k / m.simulNotes.Count, 4.78f - 8.33f * m.simulNotes[k][l].gate / 7f, 0), Quaternion.Euler(0, 0, 0));
+							m.simulNotes[k][l].noteMarker = Instantiate(Markers[m.simulNotes[k][l].type - 1], new Vector3(-9.1f + 19f * k / m.simulNotes.Count, 4.78f - 8.33f * m.simulNotes[k][l].gate / 7f, 0), Quaternion.Euler(0, 0, 0));
 							m.simulNotes[k][l].noteMarker.SetActive(false);
 						}
 					}
@@ -2112,13 +2108,13 @@ public class ChartMaker : MonoBehaviour
 			
 			
 			//小節の終わり
-            if (Convert.ToSingle(currentTime) >= 60 / measures[difficulty][selectedMeasure].bpm * measures[difficulty][selectedMeasure].beat)
+            if (currentTime >= 60 / measures[difficulty][selectedMeasure].bpm * measures[difficulty][selectedMeasure].beat)
             {
                 if (selectedBeat == measures[difficulty][selectedMeasure].simulNotes.Count - 1)
                 {
                     if (selectedMeasure < measures[difficulty].Count - 1)
                     {
-                        lpb = Enumerable.Count(measures[difficulty][selectedMeasure + 1].simulNotes);
+                        lpb = measures[difficulty][selectedMeasure + 1].simulNotes.Count;
                         ifLPB.text = lpb.ToString();
                         Clear_Markers(measures[difficulty][selectedMeasure]);
                         selectedMeasure += 1;

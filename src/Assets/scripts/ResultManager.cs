@@ -136,7 +136,6 @@ public class ResultManager : MonoBehaviour
         }
 
 
-        string[] diff = {"EASY","NORMAL","HARD"};
         TitleUI.text = "< " + GameData.difficulty + ":>" + GameData.chart.songTitle;
         ComposerUI.text = GameData.chart.composer;
         IllustratorUI.text = GameData.chart.illustrator;
@@ -192,8 +191,7 @@ public class ResultManager : MonoBehaviour
             }
             else
             {
-                Data result = new Data();
-                result = JsonSerializer.Deserialize<Data>(jsonResponse);
+                Data result = JsonSerializer.Deserialize<Data>(jsonResponse);
                 Debug.Log("ランキングデータを取得しました。\n" + jsonResponse);
 
                 foreach (PlayerRecord i in result.ranking_data)

@@ -155,7 +155,7 @@ public class SS_UImanager : MonoBehaviour
         song_title_txt[mod(6-plateRotate, 13)].color = Color.white;
         author_txt[mod(6 - plateRotate, 13)].color = Color.white;
 
-        bool next = mod(6 - plateRotate - num, 13) > 6 ? true : false;
+        bool next = mod(6 - plateRotate - num, 13) > 6;
 
 
 

@@ -48,7 +48,7 @@ public class StoryController : MonoBehaviour
 
     void Start()
     {
-        pngPath = Application.dataPath + string.Format($"/Data/Story/maps/{storyChapterNum}" + ".png");
+        pngPath = Application.dataPath + $"/Data/Story/maps/{storyChapterNum}.png";
         backGround.sprite = ReadTexture(pngPath);
 
         videoPlayer = this.gameObject.GetComponent<VideoPlayer>();
@@ -83,7 +83,7 @@ public class StoryController : MonoBehaviour
         {
             a.alpha = 0;
             imgID = Int32.Parse(storyData[storyPartNum].Replace("<img>", ""));
-            pngPath = Application.dataPath + string.Format($"/Data/Story/chapter/{storyChapterNum}/image/{imgID}" + ".png");
+            pngPath = Application.dataPath + $"/Data/Story/chapter/{storyChapterNum}/image/{imgID}.png";
             backGround.sprite = ReadTexture(pngPath);
             storyPartNum += 1;
             StoryProceed();
@@ -96,7 +96,7 @@ public class StoryController : MonoBehaviour
             isMovieWatching = true;
             movID = Int32.Parse(storyData[storyPartNum].Replace("<mov>", ""));
             videoPlayer.source = VideoSource.Url;
-            videoPlayer.url = Application.dataPath + string.Format($"/Data/Story/chapter/{storyChapterNum}/movie/{movID}" + ".mp4");
+            videoPlayer.url = Application.dataPath + $"/Data/Story/chapter/{storyChapterNum}/movie/{movID}.mp4";
             videoPlayer.Play();
             videoPlayer.loopPointReached -= FinishPlayingVideo;
             videoPlayer.loopPointReached += FinishPlayingVideo;
@@ -117,7 +117,7 @@ public class StoryController : MonoBehaviour
             text.text = "";
             isStoryReading = false;
             a.alpha = 0;
-            pngPath = Application.dataPath + string.Format($"/Data/Story/maps/{storyChapterNum}" + ".png");
+            pngPath = Application.dataPath + $"/Data/Story/maps/{storyChapterNum}.png";
             backGround.sprite = ReadTexture(pngPath);
         }
         else
@@ -195,7 +195,7 @@ public class StoryController : MonoBehaviour
     {
         try
         {
-            using (StreamReader sr = new StreamReader(String.Format($"{Application.dataPath}/Data/Story/chapter/{storyChapter}/{storySection}"), Encoding.GetEncoding("UTF-8")))
+            using (StreamReader sr = new StreamReader($"{Application.dataPath}/Data/Story/chapter/{storyChapter}/{storySection}", Encoding.GetEncoding("UTF-8")))
             {
                 while (sr.EndOfStream == false)
                 {

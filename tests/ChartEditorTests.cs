@@ -3,7 +3,7 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-// Issue 4: the chart editor, its home and the BPM counter.
+// The chart editor, its home and the BPM counter.
 public class ChartEditorTests : GameTest
 {
     const string Opened = "ID:9\nTITLE:開く譜面\nCOMPOSE:作曲\nCHARTEDIT:譜面師\nILLUST:絵師\nWAVE:{0}\nBPM:120\nSONGVOL:80\nOFFSET:0\nBEAT:4\n\n" +

@@ -6,7 +6,7 @@ using System.Text.Json;
 using UnityEngine;
 using Xunit;
 
-// Issue 3: the game server stand-in, score posting, player charts and chart upload.
+// The game server stand-in, score posting, player charts and chart upload.
 public class OnlineTests : GameTest
 {
     static readonly HttpClient http = new HttpClient();

@@ -7,7 +7,7 @@ using System.Reflection;
 using UnityEngine;
 using Xunit;
 
-// Issue 5: the story, the judgement prototype, key sounds, SoundManager and the save-data check.
+// The story, the judgement prototype, key sounds, SoundManager and the save-data check.
 public class StoryAndExtrasTests : GameTest
 {
     static object Field(object o, string name) => o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic).GetValue(o);
